@@ -1,0 +1,165 @@
+using System;
+using System.Collections;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Linq;
+using System.Management.Automation;
+using System.Management.Automation.Runspaces;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+
+namespace TorleRel
+{
+    public partial class MainWindow : Window
+    {
+        private async Task LoadHvInfoAsync(bool announce) {
+            try {
+                EnsureHost();
+                string ip = hvHost.Text.Trim();
+                bool remote = !IsLocalName(ip);
+                if (announce) hvState.Text = remote ? "reading " + ip + " ..." : "reading this machine ...";
+                Dictionary<string,object> ap = new Dictionary<string,object> { { "ComputerName", ip } };
+                // Credentials are only sent for remote hosts; a local read runs as the current
+                // user.
+                if (remote) { ap["User"] = hvUser.Text.Trim(); ap["Password"] = hvPass.Password; }
+                Collection<PSObject> res = await _host.InvokeAsync("Get-BravevanHvInfo", ap);
+                PSObject o = res.FirstOrDefault();
+                // An empty result is not treated as an error: nothing is changed and no further
+                // lookups run.
+                if (o == null) { if (announce) hvState.Text = "no response from host"; return; }
+                string vp = o.Properties["VhdxPath"] == null ? null : (o.Properties["VhdxPath"].Value == null ? null : o.Properties["VhdxPath"].Value.ToString());
+                // A host-supplied VHDX path only fills an empty box and never overwrites what the
+                // user typed.
+                if (!string.IsNullOrWhiteSpace(vp) && string.IsNullOrWhiteSpace(vhdxPath.Text)) vhdxPath.Text = vp;
+                // fill the switch dropdown
+                var names = new List<string>();
+                var sw = o.Properties["Switches"] == null ? null : o.Properties["Switches"].Value;
+                // PowerShell may hand back the value wrapped in a PSObject; unwrapping first lets
+                // the string and IEnumerable checks see the real type.
+                var swo = sw as PSObject; if (swo != null) sw = swo.BaseObject;
+                // A string is IEnumerable of char, so it must be tested before the IEnumerable
+                // branch, or a single switch name would be split into one entry per character.
+                var swStr = sw as string;
+                if (swStr != null) { if (!string.IsNullOrWhiteSpace(swStr)) names.Add(swStr); }
+                else { var swk = sw as System.Collections.IEnumerable;
+                    if (swk != null) { foreach (var item in swk) {
+                        var n = item is PSObject ? ((PSObject)item).BaseObject : item;
+                        var s = n == null ? null : n.ToString();
+                        if (!string.IsNullOrWhiteSpace(s)) names.Add(s);
+                    } } }
+                // The dropdown is only replaced when switches were found, so a failed or empty
+                // read keeps the previous list and selection.
+                if (names.Count > 0) {
+                    switchCombo.Items.Clear();
+                    foreach (string s in names) switchCombo.Items.Add(s);
+                    // Selection is only defaulted when nothing is selected, so an existing choice
+                    // survives a reload.
+                    if (switchCombo.SelectedIndex < 0) switchCombo.SelectedIndex = 0;
+                }
+                // Failover Cluster info -> CSV placement hints (best effort)
+                try {
+                    var ci = await _host.InvokeAsync("Get-BravevanClusterInfo", ap);
+                    var cl = ci.FirstOrDefault();
+                    bool clustered = false;
+                    // A missing or non-convertible Clustered value leaves clustered false, so the
+                    // host is then treated as standalone.
+                    try { clustered = cl != null && Convert.ToBoolean(cl.Properties["Clustered"] == null ? null : cl.Properties["Clustered"].Value); } catch { }
+                    if (clustered) {
+                        string cname = cl.Properties["ClusterName"] == null ? "" : (cl.Properties["ClusterName"].Value == null ? "" : cl.Properties["ClusterName"].Value.ToString());
+                        var csvs = new List<string>();
+                        var cv = cl.Properties["Csvs"] == null ? null : cl.Properties["Csvs"].Value;
+                        var cvo = cv as PSObject; if (cvo != null) cv = cvo.BaseObject;
+                        var cvStr = cv as string;
+                        if (cvStr != null) { if (!string.IsNullOrWhiteSpace(cvStr)) csvs.Add(cvStr); }
+                        else { var cvk = cv as System.Collections.IEnumerable;
+                            if (cvk != null) { foreach (var item in cvk) { var n = item is PSObject ? ((PSObject)item).BaseObject : item; var s = n == null ? null : n.ToString(); if (!string.IsNullOrWhiteSpace(s)) csvs.Add(s); } } }
+                        string primary = csvs.Count > 0 ? csvs[0] : null;
+                        // CSV space hints are rebuilt on every load so figures from a previously
+                        // read host never carry over.
+                        _csvSpace.Clear();
+                        var cd = cl.Properties["CsvDetail"] == null ? null : cl.Properties["CsvDetail"].Value;
+                        var cdo = cd as PSObject; if (cdo != null) cd = cdo.BaseObject;
+                        var cdStr = cd as string;
+                        if (cdStr != null) AddCsvDetail(cdStr);
+                        else { var cdk = cd as System.Collections.IEnumerable;
+                            if (cdk != null) { foreach (var item in cdk) { var n = item is PSObject ? ((PSObject)item).BaseObject : item; AddCsvDetail(n == null ? null : n.ToString()); } } }
+                        chkClusterHA.Visibility = Visibility.Visible;
+                        // A CSV path replaces the disk folder when the box is empty or does not
+                        // already point under ClusterStorage, so a path the user chose on a CSV is
+                        // kept.
+                        if (!string.IsNullOrWhiteSpace(primary) && (string.IsNullOrWhiteSpace(vhdxPath.Text) || vhdxPath.Text.IndexOf("ClusterStorage", StringComparison.OrdinalIgnoreCase) < 0))
+                            vhdxPath.Text = System.IO.Path.Combine(primary, "VHDs");
+                        // Nodes arrive in the same three shapes as Switches and Csvs; a single
+                        // node name can come back as a plain string, which is itself IEnumerable.
+                        var nodesList = new List<string>();
+                        var nv = cl.Properties["Nodes"] == null ? null : cl.Properties["Nodes"].Value;
+                        var nvo = nv as PSObject; if (nvo != null) nv = nvo.BaseObject;
+                        var nvStr = nv as string;
+                        if (nvStr != null) { if (!string.IsNullOrWhiteSpace(nvStr)) nodesList.Add(nvStr); }
+                        else { var nvk = nv as System.Collections.IEnumerable;
+                            if (nvk != null) { foreach (var item in nvk) { var n = item is PSObject ? ((PSObject)item).BaseObject : item; var s = n == null ? null : n.ToString(); if (!string.IsNullOrWhiteSpace(s)) nodesList.Add(s); } } }
+                        _isCluster = true; _clusterNodes = nodesList;
+                        prefOwnerPanel.Visibility = Visibility.Collapsed;
+                        clusterHint.Visibility = Visibility.Visible;
+                        clusterHint.Text = "Cluster detected: '" + cname + "' (" + nodesList.Count + " node" + (nodesList.Count == 1 ? "" : "s") + ").  Checked = each VM is registered as a highly-available role; its disk + config go on a CSV (" + (primary ?? "C:\\ClusterStorage\\...") + ").  With HA checked and more than one node, Next opens the Placement step so you can put each VM on a specific node.  The mapped switch must exist on every node.";
+                    } else { _isCluster = false; _clusterNodes = null; _csvSpace.Clear();
+                        chkClusterHA.IsChecked = false; chkClusterHA.Visibility = Visibility.Collapsed;
+                        clusterHint.Visibility = Visibility.Collapsed; prefOwnerPanel.Visibility = Visibility.Collapsed; }
+                } catch { }
+                await LoadMemoryInfo(ip, remote);
+                RefreshStepperShape();
+                if (announce) {
+                    string where = remote ? ip : "this machine";
+                    if (names.Count == 0) hvState.Text = "reached " + where + " but found no virtual switches" + (string.IsNullOrWhiteSpace(vp) ? " (and no VHDX path - is the Hyper-V role installed there?)" : "");
+                    else hvState.Text = "✔ " + where + "  ·  " + names.Count + " switch(es)" + (string.IsNullOrWhiteSpace(vp) ? "" : "  ·  VHDX path loaded");
+                }
+            } catch (Exception ex) {
+                // The inner exception is preferred because the engine error is usually wrapped by
+                // the invocation.
+                if (announce) hvState.Text = "load failed: " + (ex.InnerException == null ? ex.Message : ex.InnerException.Message);
+            }
+        }
+
+        // ---------- rollback ----------
+        private async void Rollback_Click(object sender, RoutedEventArgs e) {
+            QueueItem item = ((Button)sender).Tag as QueueItem;
+            if (item == null) return;
+            // Rollback is refused during a migration so both do not act on the same machine at
+            // once.
+            if (_migRunning) { AddLog("w","system","can't roll back while a migration is running - cancel it first."); return; }
+            // A first disk entry starting with "[" marks the source for unquarantine; null Row or
+            // an empty DiskFiles array yields false.
+            bool isCnt = item.Row?.DiskFiles?.FirstOrDefault()?.StartsWith("[") ?? false;
+            if (!ConfirmRollback(item.Name, item.Row?.DiskFiles?.Length ?? 0, isCnt)) return;
+            // The button is disabled before the await so a second click cannot start a parallel
+            // rollback.
+            item.RollBtn.IsEnabled = false; item.St.Text = "rolling back..."; item.St.Foreground = bDim;
+            var ap = new Dictionary<string,object> { { "VmName", item.Name }, { "UnquarantineSource", isCnt } };
+            string hvIp = hvHost.Text.Trim();
+            if (!IsLocalName(hvIp)) {
+                ap["HvComputerName"] = hvIp;
+                ap["HvUser"] = hvUser.Text.Trim();
+                ap["HvPassword"] = hvPass.Password;
+            }
+            try {
+                EnsureHost();
+                await _host.InvokeAsync("Invoke-BravevanRollback", ap, OnEngineLog);
+                // Done is cleared and the bar reset so the item reads as not migrated.
+                item.St.Text = "rolled back"; item.St.Foreground = bDim; item.Pb.Value = 0; item.Done = false;
+                item.RollBtn.Visibility = Visibility.Collapsed;
+                var rr = _report.FirstOrDefault(r => r.VM == item.Name);
+                if (rr != null) rr.Status = "Rolled back";
+            } catch (Exception ex) {
+                // On failure the button is re-enabled so the rollback can be retried.
+                item.St.Text = "rollback failed"; item.St.Foreground = B("#FF5A5A"); item.RollBtn.IsEnabled = true;
+                AddLog("w", item.Name, "ROLLBACK ERROR: " + (ex.InnerException == null ? ex.Message : ex.InnerException.Message));
+            }
+        }
+    }
+}
