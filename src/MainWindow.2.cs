@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -65,6 +66,56 @@ namespace TorleRel
         private static string PropText(PSObject o, string n) { PSPropertyInfo p = o.Properties[n]; object v = (p == null) ? null : p.Value; return (v == null) ? "" : v.ToString(); }
 
         private void AddInfoLine(RichTextBox rtb, string k, string v, Brush vb = null) { Paragraph pp = new Paragraph(); pp.Margin = new Thickness(0, 3, 0, 3); pp.Inlines.Add(new Run(k + "  ") { Foreground = bDim }); pp.Inlines.Add(new Run(v) { Foreground = ((vb == null) ? B("#E7EDF5") : vb) }); rtb.Document.Blocks.Add(pp); }
+
+        /// <summary>A VmRow from the engine's VM object; its properties carry VmRow's names.</summary>
+        private static VmRow MapRow(PSObject o)
+        {
+            double d; int n;
+            var r = new VmRow
+            {
+                Name = PropText(o, "Name"), Os = PropText(o, "Os"), Firmware = PropText(o, "Firmware"),
+                Controller = PropText(o, "Controller"), Disk = PropText(o, "Disk"), Tools = PropText(o, "Tools"),
+                Readiness = PropText(o, "Readiness"), Reason = PropText(o, "Reason"), State = PropText(o, "State"),
+                DiskFiles = PropList(o, "DiskFiles"), SourceNetworks = PropList(o, "SourceNetworks"),
+            };
+            if (double.TryParse(PropText(o, "SizeGB"), out d)) r.SizeGB = d;
+            if (double.TryParse(PropText(o, "ActualGB"), out d)) r.ActualGB = d;
+            if (double.TryParse(PropText(o, "MemGB"), out d)) r.MemGB = d;
+            if (int.TryParse(PropText(o, "Cpu"), out n)) r.Cpu = n;
+            r.TargetGen = int.TryParse(PropText(o, "TargetGen"), out n) ? n : 1;
+            return r;
+        }
+
+        /// <summary>A string array property: a single string, an array or nothing (empty).</summary>
+        private static string[] PropList(PSObject o, string n)
+        {
+            PSPropertyInfo p = o.Properties[n];
+            object v = (p == null) ? null : p.Value;
+            if (v is PSObject) v = ((PSObject)v).BaseObject;
+            if (v == null) return new string[0];
+            if (v is string) return string.IsNullOrWhiteSpace((string)v) ? new string[0] : new[] { (string)v };
+            var list = new List<string>();
+            var e = v as System.Collections.IEnumerable;
+            if (e != null) foreach (var item in e) { string s = item == null ? null : item.ToString(); if (!string.IsNullOrWhiteSpace(s)) list.Add(s); }
+            return list.ToArray();
+        }
+
+        /// <summary>Fills the assessment list; Blocked rows start unselected.</summary>
+        private void PopulateAssess(List<VmRow> rows, string source)
+        {
+            _rows.Clear();
+            foreach (var r in rows)
+            {
+                string hex = r.Readiness == "Ready" ? "#34D07F" : r.Readiness == "Warning" ? "#F0A52A" : "#FF5A5A";
+                r.DotBrush = B(hex); r.TextBrush = B(hex);
+                r.GlowColor = (Color)ColorConverter.ConvertFromString(hex);
+                r.Sel = r.Readiness != "Blocked";
+                _rows.Add(r);
+            }
+            assessList.ItemsSource = _rows;
+            assessHead.Text = rows.Count == 0 ? "No inventory yet - connect or scan on step 1"
+                : rows.Count + (rows.Count == 1 ? " VM" : " VMs") + " from " + source;
+        }
 
         private static readonly string[] _hostNotFoundMarkers =
         {

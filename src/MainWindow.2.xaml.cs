@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Management.Automation;
@@ -13,6 +14,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Media;
 
 namespace TorleRel
 {
@@ -126,7 +128,65 @@ namespace TorleRel
             }
         }
 
+        private async void LoadHvInfo(bool announce) { await LoadHvInfoAsync(announce); }
+
+        /// <summary>Free and total memory of each cluster node, or of the standalone host; the host
+        /// figures are the sum (the cluster's pool). Left at -1 when the read fails.</summary>
+        private async Task LoadMemoryInfo(string ip, bool remote) {
+            _nodeMem.Clear(); _hostMemFree = -1; _hostMemTotal = -1;
+            try {
+                var ap = new Dictionary<string,object> { { "ComputerName", ip } };
+                if (remote) { ap["User"] = hvUser.Text.Trim(); ap["Password"] = hvPass.Password; }
+                double free = 0, total = 0; int read = 0;
+                foreach (PSObject o in await _host.InvokeAsync("Get-BravevanMemoryInfo", ap)) {
+                    double f, t;
+                    if (!double.TryParse(PropText(o, "FreeGB"), out f) || !double.TryParse(PropText(o, "TotalGB"), out t)) continue;
+                    _nodeMem[PropText(o, "Node")] = new[] { f, t };
+                    free += f; total += t; read++;
+                }
+                if (read > 0) { _hostMemFree = free; _hostMemTotal = total; }
+            } catch { }
+        }
+
+        /// <summary>One CsvDetail entry, "path|freeGB|sizeGB" in the invariant culture.</summary>
+        private void AddCsvDetail(string s) {
+            if (string.IsNullOrWhiteSpace(s)) return;
+            string[] p = s.Split('|');
+            double free, size;
+            if (p.Length < 3 || !double.TryParse(p[1], NumberStyles.Float, CultureInfo.InvariantCulture, out free)
+                || !double.TryParse(p[2], NumberStyles.Float, CultureInfo.InvariantCulture, out size)) return;
+            _csvSpace.Add(new CsvSpace { Path = p[0].Trim(), FreeGB = free, SizeGB = size });
+        }
+
+        /// <summary>A row per distinct source network of the selected VMs, each with the host's
+        /// switches; a pick made earlier is kept, else a switch of the same name, else none (the
+        /// target switch applies).</summary>
+        private void BuildNetMapRows() {
+            var nets = _rows.Where(r => r.Sel && r.SourceNetworks != null).SelectMany(r => r.SourceNetworks).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            var prev = _netMapRows.ToDictionary(kv => kv.Key, kv => kv.Value.SelectedItem as string, StringComparer.OrdinalIgnoreCase);
+            _netMapRows.Clear(); netMapPanel.Children.Clear();
+            foreach (string net in nets) {
+                var row = new DockPanel { Margin = new Thickness(0, 2, 0, 2) };
+                var label = new TextBlock { Text = net, Width = 260, FontFamily = new FontFamily("Consolas"), VerticalAlignment = VerticalAlignment.Center };
+                DockPanel.SetDock(label, Dock.Left); row.Children.Add(label);
+                var combo = new ComboBox { Width = 300, HorizontalAlignment = HorizontalAlignment.Left };
+                foreach (object sw in switchCombo.Items) combo.Items.Add(sw.ToString());
+                string want; prev.TryGetValue(net, out want);
+                if (want == null && combo.Items.Contains(net)) want = net;
+                combo.SelectedItem = want;
+                row.Children.Add(combo);
+                netMapPanel.Children.Add(row);
+                _netMapRows[net] = combo;
+            }
+            if (nets.Count == 0) netMapPanel.Children.Add(new TextBlock { Text = "the selected VMs report no source networks", Foreground = bDim });
+        }
+
         // ---------- rollback ----------
+        private bool ConfirmRollback(string name, int disks, bool unquarantine) {
+            string text = "Remove the Hyper-V VM '" + name + "', its cluster role and its " + disks + " VHDX file(s)?"
+                        + (unquarantine ? "\n\nThe ESXi source's network cards are connected again." : "");
+            return MessageBox.Show(this, text, "Roll back " + name, MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes;
+        }
         private async void Rollback_Click(object sender, RoutedEventArgs e) {
             QueueItem item = ((Button)sender).Tag as QueueItem;
             if (item == null) return;
@@ -153,7 +213,7 @@ namespace TorleRel
                 // Done is cleared and the bar reset so the item reads as not migrated.
                 item.St.Text = "rolled back"; item.St.Foreground = bDim; item.Pb.Value = 0; item.Done = false;
                 item.RollBtn.Visibility = Visibility.Collapsed;
-                var rr = _report.FirstOrDefault(r => r.VM == item.Name);
+                var rr = _report.FirstOrDefault(r => r.Name == item.Name);
                 if (rr != null) rr.Status = "Rolled back";
             } catch (Exception ex) {
                 // On failure the button is re-enabled so the rollback can be retried.

@@ -1,8 +1,10 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Management.Automation;
 using System.Windows;
 using System.Windows.Controls;
@@ -160,7 +162,7 @@ namespace TorleRel
                 {
                     // Unlike the blocking check above, this sums every pending VM and only warns.
                     double need = _queue.Where(q => q.Row != null && q.Row.Sel && !q.Done)
-                                        .Sum(q => cd(q));
+                                        .Sum(q => VmRowSizeGB(q));
                     if (need > cs.FreeGB)
                         AddLog("w", "system", string.Format("CSV check — {0}: this batch writes ~{1:0.#} GB but the volume reports {2:0.#} GB free. A CSV that fills pauses every clustered VM on it — review before continuing.",
                             cs.Path, need, cs.FreeGB));
@@ -362,6 +364,96 @@ namespace TorleRel
                 // Allow export once the run is over, as long as there are results to write.
                 btnSaveReport.IsEnabled = _report.Count > 0;
             }
+        }
+
+        /// <summary>The queue: a row per selected VM. An item of a VM already in the queue keeps
+        /// Done, so a second Start skips what finished.</summary>
+        private void BuildQueue()
+        {
+            var old = _queue.ToList();
+            _queue.Clear(); queuePanel.Children.Clear();
+            foreach (var r in _rows.Where(x => x.Sel))
+            {
+                var prev = old.FirstOrDefault(x => x.Row == r);
+                var item = new QueueItem { Name = r.Name, Row = r, Done = prev != null && prev.Done };
+                var row = new DockPanel { Margin = new Thickness(0, 3, 0, 3) };
+                var name = new TextBlock { Text = r.Name, Width = 200, FontFamily = new FontFamily("Consolas"), FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
+                item.RollBtn = new Button { Content = "Roll back", Tag = item, Margin = new Thickness(10, 0, 0, 0), Padding = new Thickness(10, 2, 10, 2),
+                                            Visibility = item.Done ? Visibility.Visible : Visibility.Collapsed };
+                item.RollBtn.Click += Rollback_Click;
+                item.St = new TextBlock { Text = item.Done ? "✔ done" : "pending", Foreground = item.Done ? bGreen : bDim, Width = 300, Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
+                item.Pb = new ProgressBar { Height = 8, Minimum = 0, Maximum = 100, Value = item.Done ? 100 : 0, VerticalAlignment = VerticalAlignment.Center,
+                                            Foreground = bCyan, Background = B("#0B0F17"), BorderBrush = bLine };
+                DockPanel.SetDock(name, Dock.Left); DockPanel.SetDock(item.RollBtn, Dock.Right); DockPanel.SetDock(item.St, Dock.Right);
+                row.Children.Add(name); row.Children.Add(item.RollBtn); row.Children.Add(item.St); row.Children.Add(item.Pb);
+                queuePanel.Children.Add(row);
+                _queue.Add(item);
+            }
+        }
+
+        /// <summary>Source network → the switch the engine applies: the operator's pick, else the
+        /// target switch.</summary>
+        private static Dictionary<string, string> ResolveAppliedNetMap(VmRow row, Hashtable networkMap, string targetSwitch)
+        {
+            var map = new Dictionary<string, string>();
+            foreach (string net in (row == null || row.SourceNetworks == null) ? new string[0] : row.SourceNetworks)
+                map[net] = networkMap.ContainsKey(net) ? networkMap[net].ToString() : targetSwitch;
+            return map;
+        }
+
+        /// <summary>The engine's result object (the one carrying State) into the record.</summary>
+        private static void ExtractTarget(IEnumerable<PSObject> objs, MigrationRecord rec)
+        {
+            PSObject o = objs == null ? null : objs.LastOrDefault(x => x != null && x.Properties["State"] != null);
+            if (o == null) return;
+            int n;
+            rec.TgtState = PropText(o, "State"); rec.TgtSecureBoot = PropText(o, "SecureBoot"); rec.TgtVhdx = PropText(o, "Vhdx");
+            rec.TgtNic = PropText(o, "Nic"); rec.TgtSwitch = PropText(o, "Switch");
+            if (int.TryParse(PropText(o, "Gen"), out n)) rec.TgtGen = n;
+            if (int.TryParse(PropText(o, "Cpu"), out n)) rec.TgtCpu = n;
+            if (int.TryParse(PropText(o, "MemMB"), out n)) rec.TgtMemMB = n;
+            if (int.TryParse(PropText(o, "DataDisks"), out n)) rec.TgtDataDisks = n;
+            rec.HasTarget = true;
+        }
+
+        /// <summary>Replaces the record of that VM, or adds it.</summary>
+        private void UpsertReport(MigrationRecord rec)
+        {
+            int i = _report.FindIndex(r => r.Name == rec.Name);
+            if (i >= 0) _report[i] = rec; else _report.Add(rec);
+        }
+
+        /// <summary>Writes every record, all its fields, to a CSV file the user picks.</summary>
+        private void SaveReport()
+        {
+            var dlg = new Microsoft.Win32.SaveFileDialog { Filter = "CSV (*.csv)|*.csv", FileName = "migration-report-" + DateTime.Now.ToString("yyyyMMdd-HHmm") + ".csv" };
+            if (dlg.ShowDialog(this) != true) return;
+            Func<object, string> q = v => { string t = Convert.ToString(v, CultureInfo.InvariantCulture) ?? ""; return "\"" + t.Replace("\"", "\"\"") + "\""; };
+            var sb = new StringBuilder();
+            sb.AppendLine("Host,VM,Status,Error,Start,End,Duration,SourceOs,SourceFirmware,SourceCpu,SourceMemGB,SourceSizeGB,SourceDisks,"
+                          + "TargetState,TargetGen,TargetCpu,TargetMemMB,TargetSecureBoot,TargetVhdx,TargetDataDisks,TargetNic,TargetSwitch,"
+                          + "VhdxFormat,IntegrityPassed,IntegrityOther,NetMap");
+            foreach (var r in _report)
+            {
+                var src = r.Src ?? new VmRow();
+                var cells = new object[] { _reportHvWhere, r.Name, r.Status, r.Error, r.Start.ToString("s"), r.End.ToString("s"), r.Duration.ToString(@"hh\:mm\:ss"),
+                    src.Os, src.Firmware, src.Cpu, src.MemGB, src.SizeGB, string.Join(" | ", src.DiskFiles ?? new string[0]),
+                    r.HasTarget ? r.TgtState : "", r.HasTarget ? (object)r.TgtGen : "", r.HasTarget ? (object)r.TgtCpu : "", r.HasTarget ? (object)r.TgtMemMB : "",
+                    r.TgtSecureBoot, r.TgtVhdx, r.HasTarget ? (object)r.TgtDataDisks : "", r.TgtNic, r.TgtSwitch,
+                    r.VhdxFormat, r.IntegrityPassed, r.IntegrityOther, string.Join("; ", r.NetMap.Select(kv => kv.Key + " " + ARR + " " + kv.Value)) };
+                sb.AppendLine(string.Join(",", cells.Select(q)));
+            }
+            try { File.WriteAllText(dlg.FileName, sb.ToString(), Encoding.UTF8); AddLog("o", "report", "saved " + dlg.FileName); }
+            catch (Exception ex) { AddLog("w", "report", "could not save the report: " + ex.Message); }
+        }
+
+        /// <summary>The node name of the Hyper-V host: this machine's name when local, else the
+        /// host's short name (an IP address stays as it is).</summary>
+        private static string BuildHostNodeName(string host, bool remote)
+        {
+            if (!remote) return Environment.MachineName;
+            System.Net.IPAddress ip;
+            return System.Net.IPAddress.TryParse(host, out ip) ? host : host.Split('.')[0];
         }
 
     }

@@ -141,6 +141,95 @@ namespace TorleRel
             RenderPlaceCards();
         }
 
+        /// <summary>The placement targets: the cluster's nodes when HA is checked and there is more
+        /// than one, else the fixed drives of a local standalone host with more than one; else none.</summary>
+        private void BuildPlaceTargets()
+        {
+            var targets = new List<PlacementTarget>();
+            string mode = "none";
+            bool ha = chkClusterHA.Visibility == Visibility.Visible && chkClusterHA.IsChecked == true;
+            if (_isCluster && ha && _clusterNodes != null && _clusterNodes.Count > 1)
+            {
+                mode = "node";
+                foreach (string n in _clusterNodes)
+                {
+                    double[] mem;
+                    var t = new PlacementTarget { Id = n, Primary = n, Sub = "", HasCapacity = false };
+                    if (_nodeMem.TryGetValue(n, out mem)) { t.MemFreeGB = mem[0]; t.MemTotalGB = mem[1]; }
+                    targets.Add(t);
+                }
+            }
+            else if (!_isCluster && IsLocalName(hvHost.Text))
+            {
+                var drives = new List<System.IO.DriveInfo>();
+                try { drives = System.IO.DriveInfo.GetDrives().Where(d => d.DriveType == System.IO.DriveType.Fixed && d.IsReady).ToList(); } catch { }
+                if (drives.Count > 1)
+                {
+                    mode = "volume";
+                    // The same folder as the VHDX path, on each drive.
+                    string p = vhdxPath.Text.Trim(), root = string.IsNullOrEmpty(p) ? "" : System.IO.Path.GetPathRoot(p);
+                    string rel = string.IsNullOrEmpty(p) ? "Hyper-V\\Virtual Hard Disks" : p.Substring(root.Length);
+                    foreach (var d in drives)
+                        targets.Add(new PlacementTarget { Id = System.IO.Path.Combine(d.RootDirectory.FullName, rel), Primary = d.Name,
+                            Sub = string.IsNullOrEmpty(d.VolumeLabel) ? "Local Disk" : d.VolumeLabel, FreeBytes = d.AvailableFreeSpace, HasCapacity = true });
+                }
+            }
+            for (int i = 0; i < targets.Count; i++) targets[i].ColorHex = _placeColors[i % _placeColors.Length];
+            _placeMode = mode;
+            _placeTargets = targets;
+        }
+
+        private string AutoLabel { get { return _placeMode == "node" ? "Auto - the cluster decides" : "Auto - the host picks"; } }
+
+        /// <summary>The combo index of a target id: 0 (Auto) for an empty or unknown id.</summary>
+        private int IndexOfTargetId(string id)
+        {
+            if (string.IsNullOrEmpty(id)) return 0;
+            return _placeTargets.FindIndex(t => string.Equals(t.Id, id, StringComparison.OrdinalIgnoreCase)) + 1;
+        }
+
+        private string IdAtIndex(int i) { return (i <= 0 || i > _placeTargets.Count) ? "" : _placeTargets[i - 1].Id; }
+
+        private string ColorForId(string id)
+        {
+            int i = IndexOfTargetId(id);
+            return i == 0 ? "#5B6980" : _placeTargets[i - 1].ColorHex;
+        }
+
+        /// <summary>Used size, else provisioned.</summary>
+        private static double VmSizeGB(VmRow r) { return r.ActualGB > 0 ? r.ActualGB : r.SizeGB; }
+
+        /// <summary>The VM's memory; one without a figure is built with the engine's 512 MB.</summary>
+        private static double VmRamGB(VmRow r) { return r.MemGB > 0 ? r.MemGB : 0.5; }
+
+        /// <summary>What the VHDX writes: a fixed one its provisioned size, a dynamic one the used size.</summary>
+        private double VmDiskWriteGB(VmRow r) { return vhdxFormatCombo.SelectedIndex == 1 ? r.SizeGB : VmSizeGB(r); }
+
+        private string CsvSpaceNote()
+        {
+            CsvSpace cs = FindTargetCsv(vhdxPath.Text?.Trim());
+            if (cs == null) return "";
+            double need = _placeVms.Sum(VmDiskWriteGB);
+            return string.Format("CSV {0}: {1:0.#} of {2:0.#} GB free  ·  this batch writes ~{3:0.#} GB{4}", cs.Path, cs.FreeGB, cs.SizeGB, need,
+                need > cs.FreeGB ? "  -  MORE THAN IS FREE" : "");
+        }
+
+        private string HostRamNote()
+        {
+            if (_hostMemFree < 0) return "";
+            return string.Format("Host RAM: {0:0.#} of {1:0.#} GB free  ·  the selected VMs need {2:0.#} GB", _hostMemFree, _hostMemTotal, _placeVms.Sum(VmRamGB));
+        }
+
+        /// <summary>The CSV the path lies under (the longest matching mount path), or null.</summary>
+        private CsvSpace FindTargetCsv(string path)
+        {
+            if (string.IsNullOrWhiteSpace(path)) return null;
+            return _csvSpace.Where(c => !string.IsNullOrEmpty(c.Path)
+                                        && (path.Equals(c.Path, StringComparison.OrdinalIgnoreCase)
+                                            || path.StartsWith(c.Path.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)))
+                            .OrderByDescending(c => c.Path.Length).FirstOrDefault();
+        }
+
         private static void PaintDot(System.Windows.Shapes.Ellipse dot, string hex)
         {
             var c = (Color)ColorConverter.ConvertFromString(hex);

@@ -70,6 +70,13 @@ namespace TorleRel
             void Compare();
         }
 
+        /// <summary>The Common Item Dialog's FileOpenDialog coclass; created through COM and
+        /// cast to IFileDialog.</summary>
+        [ComImport, Guid("DC1C5A9C-E88A-4DDE-A5A1-60F82A20AEF7")]
+        private class FileOpenDialogClass
+        {
+        }
+
         /// <summary>Runs the Common Item Dialog folder picker. Returns the chosen folder, or null
         /// if the user cancels or the dialog fails.</summary>
         public static string Pick(string title, IntPtr owner)

@@ -91,7 +91,7 @@ namespace TorleRel
         /// <summary>Run an engine function by name with named parameters; stream logs via onLog.</summary>
         public Task<Collection<PSObject>> InvokeAsync(string command,
                                                       IDictionary<string, object> parameters,
-                                                      Action<PsLogLine> onLog)
+                                                      Action<PsLogLine> onLog = null)
         {
             // The blocking Invoke runs on a pool thread, so the UI thread is free; onLog callbacks
             // therefore arrive on that thread too.
