@@ -1,0 +1,438 @@
+# TorleRel migration engine. PowerShellHost runs this script once in its runspace; the window
+# then calls the Invoke-Bravevan* / Get-Bravevan* functions by name. Progress goes out as
+# Information records "LEVEL<TAB>message"; a failure throws.
+
+function Write-BvLog([string]$Level, [string]$Message) {
+    Write-Information ("{0}`t{1}" -f $Level, $Message)
+}
+
+# The tool the window points at (beside the exe), else the same name on PATH.
+function Get-BvTool([string]$Configured, [string]$Name) {
+    if ($Configured -and (Test-Path -LiteralPath $Configured -PathType Leaf)) { return $Configured }
+    return $Name
+}
+
+# Runs govc; returns its standard output lines, or throws with govc's own error text.
+function Invoke-BvGovc {
+    $govc = Get-BvTool $env:BRAVEVAN_GOVC 'govc'
+    $ErrorActionPreference = 'Continue'
+    $errors = [System.Collections.Generic.List[string]]::new()
+    $global:LASTEXITCODE = 0
+    $out = @(& $govc @args 2>&1 | ForEach-Object {
+        if ($_ -is [System.Management.Automation.ErrorRecord]) { $errors.Add("$_") } else { "$_" }
+    })
+    if ($LASTEXITCODE -ne 0) {
+        throw ("govc {0}: {1}" -f $args[0], (($errors + $out | Where-Object { $_ }) -join ' '))
+    }
+    return $out
+}
+
+function Test-BvLocal([string]$Name) {
+    return (-not $Name) -or $Name -eq '.' -or $Name -eq 'localhost' -or $Name -eq '127.0.0.1' -or
+        $Name -eq [Environment]::MachineName
+}
+
+# -ComputerName/-Credential for the Hyper-V cmdlets; nothing for this machine.
+function Get-BvHvArgs([string]$ComputerName, [string]$User, [string]$Password) {
+    $a = @{}
+    if (-not (Test-BvLocal $ComputerName)) {
+        $a.ComputerName = $ComputerName
+        if ($User) {
+            $a.Credential = [pscredential]::new($User, (ConvertTo-SecureString ([string]$Password) -AsPlainText -Force))
+        }
+    }
+    return $a
+}
+
+function Get-BvCluster([hashtable]$Hv) {
+    try {
+        if ($Hv.ComputerName) { return Get-Cluster -Name $Hv.ComputerName -ErrorAction Stop }
+        return Get-Cluster -ErrorAction Stop
+    } catch {
+        return $null
+    }
+}
+
+# ---------------------------------------------------------------- parsers (live and offline)
+
+# .vmx: key = "value" lines; keys in lower case.
+function ConvertFrom-BvVmx([string]$Text) {
+    $map = @{}
+    foreach ($line in ($Text -split "`r?`n")) {
+        if ($line -match '^\s*([^#=\s][^=]*?)\s*=\s*"?(.*?)"?\s*$') { $map[$Matches[1].ToLowerInvariant()] = $Matches[2] }
+    }
+    return $map
+}
+
+# A .vmdk descriptor's text: createType and its extents (sectors, type, file).
+function ConvertFrom-BvVmdkDescriptor([string]$Text) {
+    $d = [pscustomobject]@{ CreateType = ''; Extents = @(); SizeBytes = [long]0 }
+    foreach ($line in ($Text -split "`r?`n")) {
+        if ($line -match '^\s*createType\s*=\s*"?([^"]*)"?') { $d.CreateType = $Matches[1] }
+        elseif ($line -match '^\s*(RW|RDONLY|NOACCESS)\s+(\d+)\s+(\w+)(?:\s+"([^"]*)")?') {
+            $d.Extents += [pscustomobject]@{ Sectors = [long]$Matches[2]; Type = $Matches[3]; File = $Matches[4] }
+            $d.SizeBytes += [long]$Matches[2] * 512
+        }
+    }
+    return $d
+}
+
+# A local .vmdk: a text descriptor, or a sparse file (KDMV header) with the descriptor inside.
+function Read-BvVmdk([string]$Path) {
+    $fs = [System.IO.File]::OpenRead($Path)
+    try {
+        $br = [System.IO.BinaryReader]::new($fs)
+        if ($fs.Length -ge 512 -and $br.ReadUInt32() -eq 0x564D444B) {
+            $fs.Position = 12; $capacity = $br.ReadUInt64()
+            $fs.Position = 28; $descOffset = $br.ReadUInt64(); $descSize = $br.ReadUInt64()
+            $text = ''
+            if ($descOffset -gt 0 -and $descSize -gt 0) {
+                $fs.Position = [long]$descOffset * 512
+                $text = [System.Text.Encoding]::ASCII.GetString($br.ReadBytes([int]$descSize * 512)).TrimEnd([char]0)
+            }
+            $d = ConvertFrom-BvVmdkDescriptor $text
+            $d.SizeBytes = [long]$capacity * 512
+            $d.Extents = @()
+            return $d
+        }
+        # A large file with no header is a raw extent, not a descriptor.
+        if ($fs.Length -gt 1MB) { return ConvertFrom-BvVmdkDescriptor '' }
+    } finally { $fs.Dispose() }
+    return ConvertFrom-BvVmdkDescriptor ([System.IO.File]::ReadAllText($Path))
+}
+
+function Get-BvAttr($Node, [string]$LocalName) {
+    foreach ($a in $Node.Attributes) { if ($a.LocalName -eq $LocalName) { return $a.Value } }
+    return $null
+}
+
+function Get-BvChild($Node, [string]$LocalName) {
+    foreach ($c in $Node.ChildNodes) { if ($c.LocalName -eq $LocalName) { return $c.InnerText } }
+    return $null
+}
+
+# "byte * 2^20" and the like, as a byte multiplier.
+function Get-BvUnits([string]$Units) {
+    if ($Units -match '2\s*\^\s*(\d+)') { return [math]::Pow(2, [int]$Matches[1]) }
+    switch -regex ($Units) { '^(KB|kilo)' { return 1KB } '^(MB|mega)' { return 1MB } '^(GB|giga)' { return 1GB } }
+    return 1
+}
+
+# The hardware read from one source, whatever its format.
+function New-BvFacts {
+    return [pscustomobject]@{
+        Name = ''; Os = ''; Firmware = 'bios'; Controller = ''; Tools = 'n/a (offline)'; State = 'offline'
+        Cpu = 1; MemMB = 0; Networks = @(); Disks = @(); ActualBytes = [long]-1
+    }
+}
+
+# One disk: where it is, whether it was found, its size and createType.
+function New-BvDisk([string]$File, [bool]$Exists, [long]$SizeBytes, [long]$UsedBytes, [string]$CreateType) {
+    return [pscustomobject]@{ File = $File; Exists = $Exists; SizeBytes = $SizeBytes; UsedBytes = $UsedBytes; CreateType = $CreateType }
+}
+
+# The VM facts of a .vmx; $ReadDisk maps a disk file name to a disk object.
+function Get-BvVmxFacts([string]$Text, [scriptblock]$ReadDisk) {
+    $v = ConvertFrom-BvVmx $Text
+    $f = New-BvFacts
+    $f.Name = $v['displayname']
+    $f.Os = $v['guestos']
+    if ($v['firmware'] -eq 'efi') { $f.Firmware = 'efi' }
+    if ($v['numvcpus']) { $f.Cpu = [int]$v['numvcpus'] }
+    if ($v['memsize']) { $f.MemMB = [int]$v['memsize'] }
+    foreach ($bus in 'scsi0', 'sata0', 'nvme0', 'ide0') {
+        if ($v["$bus.present"] -eq 'TRUE' -or $v["$bus.virtualdev"]) {
+            $f.Controller = if ($v["$bus.virtualdev"]) { $v["$bus.virtualdev"] } else { $bus -replace '\d+$', '' }
+            break
+        }
+    }
+    $order = @{ scsi = 0; nvme = 1; sata = 2; ide = 3 }
+    $slots = foreach ($k in $v.Keys) {
+        if ($k -match '^(scsi|sata|nvme|ide)(\d+):(\d+)\.filename$') {
+            $rank = $order[$Matches[1]] * 10000 + [int]$Matches[2] * 100 + [int]$Matches[3]
+            $slot = $k -replace '\.filename$', ''
+            if ($v[$k] -notmatch '\.vmdk$' -or $v["$slot.present"] -eq 'FALSE' -or $v["$slot.devicetype"] -match 'cdrom') { continue }
+            [pscustomobject]@{ Rank = $rank; File = $v[$k] }
+        }
+    }
+    $f.Disks = @($slots | Sort-Object Rank | ForEach-Object { & $ReadDisk $_.File })
+    $nics = foreach ($k in $v.Keys) {
+        if ($k -match '^ethernet(\d+)\.present$' -and $v[$k] -eq 'TRUE') {
+            [pscustomobject]@{ N = [int]$Matches[1]; Net = $v["ethernet$($Matches[1]).networkname"] }
+        }
+    }
+    $f.Networks = @($nics | Sort-Object N | ForEach-Object { $_.Net } | Where-Object { $_ } | Select-Object -Unique)
+    return $f
+}
+
+# The VM facts of each VirtualSystem of an .ovf; $DiskPath maps a File href to a disk location.
+function Get-BvOvfFacts([string]$Text, [scriptblock]$ReadDisk) {
+    $xml = [xml]$Text
+    $files = @{}
+    foreach ($n in $xml.SelectNodes("//*[local-name()='References']/*[local-name()='File']")) {
+        $files[(Get-BvAttr $n 'id')] = [pscustomobject]@{ Href = (Get-BvAttr $n 'href'); Size = (Get-BvAttr $n 'size') }
+    }
+    $disks = @{}
+    foreach ($n in $xml.SelectNodes("//*[local-name()='DiskSection']/*[local-name()='Disk']")) {
+        $cap = [double](Get-BvAttr $n 'capacity') * (Get-BvUnits (Get-BvAttr $n 'capacityAllocationUnits'))
+        $disks[(Get-BvAttr $n 'diskId')] = [pscustomobject]@{ Capacity = [long]$cap; File = $files[(Get-BvAttr $n 'fileRef')]; Populated = (Get-BvAttr $n 'populatedSize') }
+    }
+    foreach ($vs in $xml.SelectNodes("//*[local-name()='VirtualSystem']")) {
+        $f = New-BvFacts
+        $f.Name = Get-BvChild $vs 'Name'
+        if (-not $f.Name) { $f.Name = Get-BvAttr $vs 'id' }
+        $os = $vs.SelectSingleNode(".//*[local-name()='OperatingSystemSection']")
+        if ($os) { $f.Os = Get-BvAttr $os 'osType'; if (-not $f.Os) { $f.Os = Get-BvChild $os 'Description' } }
+        foreach ($c in $vs.SelectNodes(".//*[local-name()='Config']")) {
+            if ((Get-BvAttr $c 'key') -eq 'firmware' -and (Get-BvAttr $c 'value') -eq 'efi') { $f.Firmware = 'efi' }
+        }
+        $nets = @(); $diskList = @()
+        foreach ($item in $vs.SelectNodes(".//*[local-name()='VirtualHardwareSection']/*[local-name()='Item' or local-name()='StorageItem' or local-name()='EthernetPortItem']")) {
+            switch ([int](Get-BvChild $item 'ResourceType')) {
+                3 { $f.Cpu = [int](Get-BvChild $item 'VirtualQuantity') }
+                4 { $f.MemMB = [int]([double](Get-BvChild $item 'VirtualQuantity') * (Get-BvUnits (Get-BvChild $item 'AllocationUnits')) / 1MB) }
+                { $_ -in 5, 6, 20 } {
+                    if (-not $f.Controller) {
+                        $sub = Get-BvChild $item 'ResourceSubType'
+                        $f.Controller = if ($sub) { $sub } else { @{ 5 = 'ide'; 6 = 'scsi'; 20 = 'sata' }[$_] }
+                    }
+                }
+                10 { $nets += Get-BvChild $item 'Connection' }
+                17 {
+                    $res = Get-BvChild $item 'HostResource'
+                    $disk = $disks[($res -replace '^.*/', '')]
+                    if ($disk -and $disk.File) { $diskList += & $ReadDisk $disk }
+                }
+            }
+        }
+        $f.Networks = @($nets | Where-Object { $_ } | Select-Object -Unique)
+        $f.Disks = $diskList
+        $f
+    }
+}
+
+# The VM object the window reads (VmRow's names), with one readiness rule set.
+function ConvertTo-BvVm($Facts) {
+    $blocked = @(); $warn = @()
+    if ($Facts.Disks.Count -eq 0) { $blocked += 'no disk found' }
+    foreach ($d in $Facts.Disks) {
+        if (-not $d.Exists) { $blocked += "disk missing: $($d.File)" }
+        elseif ($d.File -match '-\d{6}\.vmdk$' -or $d.CreateType -in 'vmfsSparse', 'seSparse') { $warn += "snapshot disk: $($d.File) (consolidate snapshots first)" }
+    }
+    if ($Facts.State -eq 'poweredOn') { $warn += 'source is powered on (power it off for a consistent copy)' }
+    $size = ($Facts.Disks | Measure-Object SizeBytes -Sum).Sum
+    $used = if ($Facts.ActualBytes -ge 0) { $Facts.ActualBytes } else { ($Facts.Disks | Measure-Object UsedBytes -Sum).Sum }
+    $types = @($Facts.Disks | ForEach-Object CreateType | Where-Object { $_ } | Select-Object -Unique)
+    [pscustomobject]@{
+        Name           = $Facts.Name
+        Os             = $Facts.Os
+        Firmware       = $Facts.Firmware
+        Controller     = $Facts.Controller
+        Disk           = "$($Facts.Disks.Count) x vmdk" + $(if ($types) { ' (' + ($types -join ', ') + ')' } else { '' })
+        Tools          = $Facts.Tools
+        Readiness      = if ($blocked) { 'Blocked' } elseif ($warn) { 'Warning' } else { 'Ready' }
+        SizeGB         = [math]::Round([double]$size / 1GB, 2)
+        ActualGB       = [math]::Round([double]$used / 1GB, 2)
+        Reason         = (@($blocked) + @($warn)) -join '; '
+        TargetGen      = if ($Facts.Firmware -eq 'efi') { 2 } else { 1 }
+        State          = $Facts.State
+        DiskFiles      = [string[]]@($Facts.Disks | ForEach-Object File)
+        Cpu            = $Facts.Cpu
+        MemGB          = [math]::Round($Facts.MemMB / 1024, 2)
+        SourceNetworks = [string[]]@($Facts.Networks)
+    }
+}
+
+# ---------------------------------------------------------------- offline sources
+
+function Read-BvLocalDisk([string]$Path) {
+    if (-not (Test-Path -LiteralPath $Path -PathType Leaf)) { return New-BvDisk $Path $false 0 0 '' }
+    $d = Read-BvVmdk $Path
+    $dir = Split-Path -Parent $Path
+    $used = (Get-Item -LiteralPath $Path).Length
+    $ok = $true
+    foreach ($e in $d.Extents) {
+        if (-not $e.File) { continue }
+        $ep = Join-Path $dir $e.File
+        if (Test-Path -LiteralPath $ep -PathType Leaf) { $used += (Get-Item -LiteralPath $ep).Length } else { $ok = $false }
+    }
+    return New-BvDisk $Path $ok $d.SizeBytes $used $d.CreateType
+}
+
+function Read-BvOva([string]$Path) {
+    $members = @{}; $ovfText = $null
+    $stream = [System.IO.File]::OpenRead($Path)
+    try {
+        $tar = [System.Formats.Tar.TarReader]::new($stream)
+        while ($null -ne ($entry = $tar.GetNextEntry())) {
+            $members[$entry.Name] = $entry.Length
+            if ($entry.Name -match '\.ovf$' -and -not $ovfText) { $ovfText = [System.IO.StreamReader]::new($entry.DataStream).ReadToEnd() }
+        }
+    } finally { $stream.Dispose() }
+    if (-not $ovfText) { Write-Warning "no .ovf inside $Path"; return }
+    $reader = {
+        param($disk)
+        $name = $disk.File.Href
+        $len = if ($members.ContainsKey($name)) { $members[$name] } else { 0 }
+        New-BvDisk "$Path/$name" $members.ContainsKey($name) $disk.Capacity $(if ($disk.Populated) { [long]$disk.Populated } else { $len }) 'streamOptimized'
+    }.GetNewClosure()
+    Get-BvOvfFacts $ovfText $reader
+}
+
+function Read-BvOfflinePath([string]$Path, [bool]$Recurse) {
+    $item = Get-Item -LiteralPath $Path -ErrorAction Stop
+    $files = if ($item.PSIsContainer) { @(Get-ChildItem -LiteralPath $Path -File -Recurse:$Recurse) } else { @($item) }
+    $listed = [System.Collections.Generic.HashSet[string]]::new([StringComparer]::OrdinalIgnoreCase)
+    foreach ($f in $files | Where-Object { $_.Extension -eq '.vmdk' }) { foreach ($e in (Get-BvExtentPaths $f.FullName)) { [void]$listed.Add($e) } }
+    $facts = @()
+    foreach ($f in $files | Where-Object { $_.Extension -in '.vmx', '.ovf', '.ova' }) {
+        $dir = $f.DirectoryName
+        switch ($f.Extension.ToLowerInvariant()) {
+            '.vmx' {
+                $reader = { param($name) Read-BvLocalDisk $(if ([System.IO.Path]::IsPathRooted($name)) { $name } else { Join-Path $dir $name }) }.GetNewClosure()
+                $facts += Get-BvVmxFacts ([System.IO.File]::ReadAllText($f.FullName)) $reader
+            }
+            '.ovf' {
+                $reader = {
+                    param($disk)
+                    $d = Read-BvLocalDisk (Join-Path $dir $disk.File.Href)
+                    $d.SizeBytes = $disk.Capacity
+                    $d
+                }.GetNewClosure()
+                $facts += Get-BvOvfFacts ([System.IO.File]::ReadAllText($f.FullName)) $reader
+            }
+            '.ova' { $facts += Read-BvOva $f.FullName }
+        }
+    }
+    foreach ($x in $facts) { foreach ($d in $x.Disks) { [void]$listed.Add($d.File) } }
+    # A disk that no .vmx/.ovf lists, and that is no other disk's extent, is a VM of its own.
+    foreach ($f in $files | Where-Object { $_.Extension -eq '.vmdk' -and -not $listed.Contains($_.FullName) }) {
+        $d = Read-BvLocalDisk $f.FullName
+        if (-not $d.SizeBytes) { continue }
+        $x = New-BvFacts
+        $x.Name = $f.BaseName
+        $x.Disks = @($d)
+        $facts += $x
+    }
+    $facts
+}
+
+function Get-BvExtentPaths([string]$Path) {
+    if (-not (Test-Path -LiteralPath $Path -PathType Leaf) -or $Path -notmatch '\.vmdk$') { return @() }
+    $dir = Split-Path -Parent $Path
+    return @((Read-BvVmdk $Path).Extents | Where-Object File | ForEach-Object { Join-Path $dir $_.File })
+}
+
+function Invoke-BravevanScanOffline {
+    param([Parameter(Mandatory)][string]$Path)
+    Write-BvLog INFO "scanning $Path"
+    foreach ($f in (Read-BvOfflinePath $Path $true)) { ConvertTo-BvVm $f }
+}
+
+# ---------------------------------------------------------------- live sources (ESXi through govc)
+
+# "[datastore] dir/file" as its datastore and path.
+function Split-BvDsPath([string]$DsPath) {
+    if ($DsPath -notmatch '^\[([^\]]+)\]\s*(.*)$') { throw "not a datastore path: $DsPath" }
+    return [pscustomobject]@{ Datastore = $Matches[1]; Path = $Matches[2] }
+}
+
+function Read-BvDsText([string]$DsPath) {
+    $p = Split-BvDsPath $DsPath
+    return (Invoke-BvGovc datastore.download -ds $p.Datastore $p.Path -) -join "`n"
+}
+
+# A disk named in a .vmx as a datastore path: relative to the VM folder, or /vmfs/volumes/<ds>/...
+function Resolve-BvDsDisk([string]$Name, [string]$Datastore, [string]$Dir) {
+    if ($Name -match '^/vmfs/volumes/([^/]+)/(.*)$') { return "[$($Matches[1])] $($Matches[2])" }
+    if ($Name -match '^\[') { return $Name }
+    return "[$Datastore] " + $(if ($Dir) { "$Dir/$Name" } else { $Name })
+}
+
+function Read-BvLiveDisk([string]$DsPath) {
+    try { $d = ConvertFrom-BvVmdkDescriptor (Read-BvDsText $DsPath) }
+    catch { return New-BvDisk $DsPath $false 0 0 '' }
+    return New-BvDisk $DsPath $true $d.SizeBytes 0 $d.CreateType
+}
+
+# Every VM of the connected host (or the one named), read from vm.info and its .vmx.
+function Get-BvLiveFacts([string]$Name) {
+    [string[]]$paths = if ($Name) { $Name } else { Invoke-BvGovc find / -type m | Where-Object { $_ } }
+    if (-not $paths) { return }
+    $info = (Invoke-BvGovc vm.info -json @paths) -join "`n" | ConvertFrom-Json
+    foreach ($vm in $info.virtualMachines) {
+        $vmx = Split-BvDsPath $vm.config.files.vmPathName
+        $ds = $vmx.Datastore
+        $dir = $vmx.Path -replace '/?[^/]*$', ''
+        $reader = { param($n) Read-BvLiveDisk (Resolve-BvDsDisk $n $ds $dir) }.GetNewClosure()
+        $f = Get-BvVmxFacts (Read-BvDsText $vm.config.files.vmPathName) $reader
+        if (-not $f.Name) { $f.Name = $vm.name }
+        $f.State = $vm.runtime.powerState
+        $f.Tools = $vm.guest.toolsRunningStatus
+        if ($null -ne $vm.summary.storage.committed) { $f.ActualBytes = [long]$vm.summary.storage.committed }
+        $f
+    }
+}
+
+function Invoke-BravevanConnect {
+    param([Parameter(Mandatory)][string]$Server, [int]$Port = 443, [Parameter(Mandatory)][pscredential]$Credential)
+    $env:GOVC_URL = "https://${Server}:$Port/sdk"
+    $env:GOVC_USERNAME = $Credential.UserName
+    $env:GOVC_PASSWORD = $Credential.GetNetworkCredential().Password
+    $env:GOVC_INSECURE = '1'
+    Write-BvLog INFO "connecting to ${Server}:$Port"
+    $n = 0
+    foreach ($f in (Get-BvLiveFacts)) { $n++; ConvertTo-BvVm $f }
+    Write-BvLog OK "$n VM(s) found on $Server"
+}
+
+# ---------------------------------------------------------------- the target Hyper-V host
+
+function Get-BravevanHvInfo {
+    param([string]$ComputerName, [string]$User, [string]$Password)
+    $hv = Get-BvHvArgs $ComputerName $User $Password
+    $h = Get-VMHost @hv -ErrorAction Stop
+    [pscustomobject]@{ VhdxPath = $h.VirtualHardDiskPath; Switches = [string[]]@(Get-VMSwitch @hv | ForEach-Object Name) }
+}
+
+function Get-BravevanClusterInfo {
+    param([string]$ComputerName, [string]$User, [string]$Password)
+    $cl = Get-BvCluster (Get-BvHvArgs $ComputerName $User $Password)
+    if (-not $cl) {
+        return [pscustomobject]@{ Clustered = $false; ClusterName = ''; Nodes = [string[]]@(); Csvs = [string[]]@(); CsvDetail = [string[]]@() }
+    }
+    $csvs = @(); $detail = @()
+    foreach ($v in Get-ClusterSharedVolume -Cluster $cl.Name) {
+        foreach ($i in $v.SharedVolumeInfo) {
+            $csvs += $i.FriendlyVolumeName
+            $detail += [string]::Format([cultureinfo]::InvariantCulture, '{0}|{1:0.##}|{2:0.##}', $i.FriendlyVolumeName, $i.Partition.FreeSpace / 1GB, $i.Partition.Size / 1GB)
+        }
+    }
+    [pscustomobject]@{
+        Clustered = $true; ClusterName = $cl.Name
+        Nodes = [string[]]@(Get-ClusterNode -Cluster $cl.Name | ForEach-Object Name)
+        Csvs = [string[]]$csvs; CsvDetail = [string[]]$detail
+    }
+}
+
+function Get-BravevanMemoryInfo {
+    param([string]$ComputerName, [string]$User, [string]$Password)
+    $hv = Get-BvHvArgs $ComputerName $User $Password
+    $cl = Get-BvCluster $hv
+    $targets = @($hv)
+    if ($cl) {
+        $targets = @(Get-ClusterNode -Cluster $cl.Name | ForEach-Object {
+            $t = @{ ComputerName = $_.Name }
+            if ($hv.Credential) { $t.Credential = $hv.Credential }
+            $t
+        })
+    }
+    foreach ($t in $targets) {
+        $numa = @(Get-VMHostNumaNode @t -ErrorAction Stop)
+        [pscustomobject]@{
+            Node    = $numa[0].ComputerName
+            FreeGB  = [math]::Round(($numa | Measure-Object MemoryAvailable -Sum).Sum / 1024, 1)
+            TotalGB = [math]::Round(($numa | Measure-Object MemoryTotal -Sum).Sum / 1024, 1)
+        }
+    }
+}
