@@ -436,3 +436,248 @@ function Get-BravevanMemoryInfo {
         }
     }
 }
+
+# ---------------------------------------------------------------- migrate and roll back
+
+# Where the host's file lies for this machine: the same path, or the admin share of a remote host.
+function Get-BvHostFsPath([string]$HostPath, [hashtable]$Hv) {
+    if (-not $Hv.ComputerName) { return $HostPath }
+    return '\\' + $Hv.ComputerName + '\' + ($HostPath -replace '^([A-Za-z]):', '$1$')
+}
+
+# An admin-share session with the host's credentials, for the copy and the clean-up.
+function Connect-BvHostShare([string]$HostPath, [hashtable]$Hv) {
+    if (-not $Hv.ComputerName -or -not $Hv.Credential) { return }
+    $share = '\\' + $Hv.ComputerName + '\' + ($HostPath.Substring(0, 1) + '$')
+    if (-not (Get-PSDrive | Where-Object { $_.Root -eq $share })) {
+        New-PSDrive -Name ('bv' + [guid]::NewGuid().ToString('N').Substring(0, 8)) -PSProvider FileSystem -Root $share -Credential $Hv.Credential -Scope Global -ErrorAction Stop | Out-Null
+    }
+}
+
+# The source VM as read by scan or connect, for its networks.
+function Get-BvSourceVm([string]$VmName, [string]$DiskFile) {
+    if ($DiskFile.StartsWith('[')) { $facts = @(Get-BvLiveFacts $VmName) }
+    elseif ($DiskFile -match '^(.*\.ova)/') { $facts = @(Read-BvOfflinePath $Matches[1] $false) }
+    else { $facts = @(Read-BvOfflinePath (Split-Path -Parent $DiskFile) $false) }
+    $match = @($facts | Where-Object { $_.Disks.Count -and $_.Disks[0].File -eq $DiskFile })
+    if (-not $match) { $match = @($facts | Where-Object Name -eq $VmName) }
+    return $match | Select-Object -First 1
+}
+
+# Brings one source disk into the work folder (or reads a local one in place); returns its path.
+function Get-BvStagedDisk([string]$DiskFile, [string]$Work, [string]$VmName, [string]$Kind) {
+    if ($DiskFile.StartsWith('[')) {
+        $p = Split-BvDsPath $DiskFile
+        $dir = $p.Path -replace '/?[^/]*$', ''
+        $local = Join-Path $Work ($p.Path -replace '^.*/', '')
+        Invoke-BvGovc datastore.download -ds $p.Datastore $p.Path $local | Out-Null
+        foreach ($e in (Read-BvVmdk $local).Extents | Where-Object File) {
+            $dest = Join-Path $Work $e.File
+            Write-BvLog COPYINFO ("{0}`t{1}`t{2}`t{3}" -f $dest, ($e.Sectors * 512), $VmName, $Kind)
+            Invoke-BvGovc datastore.download -ds $p.Datastore $(if ($dir) { "$dir/$($e.File)" } else { $e.File }) $dest | Out-Null
+        }
+        return $local
+    }
+    if ($DiskFile -match '^(.*\.ova)/(.+)$') {
+        $ova = $Matches[1]; $member = $Matches[2]
+        $local = Join-Path $Work $member
+        if (-not (Test-Path -LiteralPath $local)) {
+            Write-BvLog EXPORTINFO ("{0}`t{1}`t{2}" -f $Work, (Get-Item -LiteralPath $ova).Length, $VmName)
+            [System.Formats.Tar.TarFile]::ExtractToDirectory($ova, $Work, $true)
+        }
+        return $local
+    }
+    if (-not (Test-Path -LiteralPath $DiskFile -PathType Leaf)) { throw "source disk not found: $DiskFile" }
+    return $DiskFile
+}
+
+# qemu-img convert to VHDX, reporting its percentage; the bar's convert band is $From to $To.
+function Convert-BvDisk([string]$Source, [string]$Target, [string]$Subformat, [double]$From, [double]$To) {
+    $qemu = Get-BvTool $env:BRAVEVAN_QEMU 'qemu-img'
+    $ErrorActionPreference = 'Continue'
+    $last = -1; $messages = @()
+    $global:LASTEXITCODE = 0
+    & $qemu convert -p -f vmdk -O vhdx -o "subformat=$Subformat" $Source $Target 2>&1 | ForEach-Object {
+        $text = "$_"
+        $found = [regex]::Matches($text, '\((\d+(?:\.\d+)?)/100%\)')
+        if ($found.Count -eq 0) { if ($text.Trim()) { $messages += $text.Trim() }; return }
+        $pct = [int][math]::Floor([double]::Parse($found[$found.Count - 1].Groups[1].Value, [cultureinfo]::InvariantCulture))
+        if ($pct -ne $last) {
+            $last = $pct
+            Write-BvLog CONVERTINFO $pct
+            Write-BvLog PROGRESS ([int]($From + ($To - $From) * $pct / 100))
+        }
+    }
+    if ($LASTEXITCODE -ne 0) { throw "qemu-img convert failed for ${Source}: $($messages -join ' ')" }
+}
+
+# Compares the source disk with the VHDX made from it, sector by sector.
+function Test-BvDiskCopy([string]$Source, [string]$Target) {
+    $qemu = Get-BvTool $env:BRAVEVAN_QEMU 'qemu-img'
+    $ErrorActionPreference = 'Continue'
+    $global:LASTEXITCODE = 0
+    $out = (& $qemu compare -f vmdk -F vhdx $Source $Target 2>&1 | ForEach-Object { "$_" }) -join ' '
+    if ($LASTEXITCODE -eq 0) { Write-BvLog INFO "integrity check passed: $([System.IO.Path]::GetFileName($Target)) matches its source ($out)" }
+    else { Write-BvLog WARN "integrity check failed: $([System.IO.Path]::GetFileName($Target)) - $out" }
+}
+
+# Copies a file to the host in chunks, reporting each one.
+function Copy-BvToHost([string]$Source, [string]$Dest, [string]$VmName, [bool]$Data) {
+    $total = (Get-Item -LiteralPath $Source).Length
+    Write-BvLog HOSTCOPY (("{0}`t{1}" -f $total, $VmName) + $(if ($Data) { "`tdata" } else { '' }))
+    New-Item -ItemType Directory -Force -Path (Split-Path -Parent $Dest) | Out-Null
+    $in = [System.IO.File]::OpenRead($Source)
+    try {
+        $out = [System.IO.File]::Create($Dest)
+        try {
+            $buffer = [byte[]]::new(64MB); $done = [long]0
+            while (($n = $in.Read($buffer, 0, $buffer.Length)) -gt 0) {
+                $out.Write($buffer, 0, $n); $done += $n
+                Write-BvLog HOSTCOPYP ("{0}`t{1}" -f $done, $total)
+            }
+        } finally { $out.Dispose() }
+    } finally { $in.Dispose() }
+}
+
+function Invoke-BravevanMigrateVm {
+    param(
+        [Parameter(Mandatory)][string]$VmName, [Parameter(Mandatory)][string]$DiskFile, [string]$DataDiskFiles = '',
+        [bool]$MacAddressSpoofing, [int]$TargetGen = 1, [string]$SwitchName, [hashtable]$NetworkMap = @{},
+        [string]$VhdxSubformat = 'dynamic', [bool]$CompactVhdx, [string]$VhdxDir, [string]$WorkDir,
+        [int]$CpuCount = 1, [long]$MemoryBytes = 512MB, [bool]$StartAfter, [bool]$AllowOverwrite, [bool]$QuarantineSource,
+        [bool]$MakeHighlyAvailable, [string]$PreferredOwner, [string]$HvComputerName, [string]$HvUser, [string]$HvPassword
+    )
+    $ErrorActionPreference = 'Stop'
+    $hv = Get-BvHvArgs $HvComputerName $HvUser $HvPassword
+    Write-BvLog STATUS 'checking the target host'
+    if (-not $VhdxDir) { $VhdxDir = (Get-VMHost @hv).VirtualHardDiskPath }
+    if (-not $WorkDir) { $WorkDir = $VhdxDir }
+    if (Get-VM @hv -Name $VmName -ErrorAction SilentlyContinue) {
+        if (-not $AllowOverwrite) { throw "a VM named '$VmName' already exists on the target host - roll it back, or tick Overwrite" }
+        Write-BvLog WARN "replacing the existing VM '$VmName'"
+        Remove-BvBuiltVm $VmName $hv $false | Out-Null
+    }
+    $live = $DiskFile.StartsWith('[')
+    $source = Get-BvSourceVm $VmName $DiskFile
+    $networks = @(if ($source) { $source.Networks })
+
+    $disks = @($DiskFile) + @($DataDiskFiles -split '\|' | Where-Object { $_ })
+    $work = Join-Path $WorkDir $VmName
+    New-Item -ItemType Directory -Force -Path $work | Out-Null
+    $hostDir = Join-Path $VhdxDir $VmName
+    Connect-BvHostShare $hostDir $hv
+    $hostDisks = @()
+    for ($i = 0; $i -lt $disks.Count; $i++) {
+        $data = $i -gt 0
+        Write-BvLog STATUS ("reading disk {0} of {1}" -f ($i + 1), $disks.Count)
+        $staged = Get-BvStagedDisk $disks[$i] $work $VmName $(if ($data) { 'data' } else { 'disk' })
+        $vhdx = Join-Path $work ($(if ($data) { "$VmName-data$i" } else { $VmName }) + '.vhdx')
+        Write-BvLog STATUS ("converting disk {0} of {1} to VHDX ({2})" -f ($i + 1), $disks.Count, $VhdxSubformat)
+        Convert-BvDisk $staged $vhdx $VhdxSubformat (40 + 42 * $i / $disks.Count) (40 + 42 * ($i + 1) / $disks.Count)
+        if ($CompactVhdx -and $VhdxSubformat -eq 'dynamic') {
+            Write-BvLog STATUS 'compacting the VHDX'
+            Optimize-VHD -Path $vhdx -Mode Full
+        }
+        Test-BvDiskCopy $staged $vhdx
+        $hostPath = Join-Path $hostDir ([System.IO.Path]::GetFileName($vhdx))
+        Write-BvLog STATUS 'copying the VHDX to the host'
+        if ((Get-BvHostFsPath $hostPath $hv) -ne $vhdx) {
+            Copy-BvToHost $vhdx (Get-BvHostFsPath $hostPath $hv) $VmName $data
+            Remove-Item -LiteralPath $vhdx -Force
+        }
+        $hostDisks += $hostPath
+    }
+    Write-BvLog PROGRESS 95
+
+    Write-BvLog STATUS 'building the Hyper-V VM'
+    $switches = @(if ($networks) { $networks | ForEach-Object { if ($NetworkMap[$_]) { [string]$NetworkMap[$_] } else { $SwitchName } } } else { $SwitchName })
+    $newVm = @{ Name = $VmName; Generation = $TargetGen; MemoryStartupBytes = $MemoryBytes; VHDPath = $hostDisks[0]; Path = $VhdxDir }
+    if ($switches[0]) { $newVm.SwitchName = $switches[0] }
+    New-VM @hv @newVm | Out-Null
+    Set-VMProcessor @hv -VMName $VmName -Count $CpuCount
+    foreach ($d in $hostDisks | Select-Object -Skip 1) { Add-VMHardDiskDrive @hv -VMName $VmName -Path $d }
+    for ($n = 1; $n -lt $switches.Count; $n++) {
+        $adapter = @{ VMName = $VmName; Name = "Network Adapter $($n + 1)" }
+        if ($switches[$n]) { $adapter.SwitchName = $switches[$n] }
+        Add-VMNetworkAdapter @hv @adapter
+    }
+    if ($MacAddressSpoofing) { Set-VMNetworkAdapter @hv -VMName $VmName -MacAddressSpoofing On }
+    if ($TargetGen -eq 2) { Set-VMFirmware @hv -VMName $VmName -EnableSecureBoot On }
+    if ($MakeHighlyAvailable) {
+        Write-BvLog STATUS 'adding the cluster role'
+        $cl = Get-BvCluster $hv
+        if (-not $cl) { throw 'the target host is not in a failover cluster' }
+        Add-ClusterVirtualMachineRole -VMName $VmName -Cluster $cl.Name | Out-Null
+        if ($PreferredOwner) {
+            Set-ClusterOwnerNode -Group $VmName -Owners $PreferredOwner -Cluster $cl.Name
+            Move-ClusterVirtualMachineRole -Name $VmName -Node $PreferredOwner -MigrationType Quick -Cluster $cl.Name | Out-Null
+        }
+    }
+    if ($StartAfter) {
+        Write-BvLog STATUS 'starting the VM'
+        try { Start-VM @hv -Name $VmName } catch { Write-BvLog ERROR "the VM did not start: $($_.Exception.Message)" }
+    }
+    if ($QuarantineSource -and $live) {
+        Write-BvLog STATUS 'quarantining the ESXi source'
+        $state = ((Invoke-BvGovc vm.info -json $VmName) -join "`n" | ConvertFrom-Json).virtualMachines[0].runtime.powerState
+        if ($state -ne 'poweredOff') { Invoke-BvGovc vm.power -off -force $VmName | Out-Null }
+        [string[]]$cards = Get-BvSourceCards $VmName
+        if ($cards) { Invoke-BvGovc device.disconnect -vm $VmName @cards | Out-Null }
+        Write-BvLog INFO "source '$VmName' powered off, $($cards.Count) network card(s) disconnected"
+    }
+    Write-BvLog PROGRESS 100
+    $vm = Get-VM @hv -Name $VmName
+    $nics = @(Get-VMNetworkAdapter @hv -VMName $VmName)
+    Write-BvLog OK "'$VmName' built on Hyper-V (generation $TargetGen, $($hostDisks.Count) disk(s), $($nics.Count) adapter(s))"
+    [pscustomobject]@{
+        State      = "$($vm.State)"
+        Gen        = $vm.Generation
+        Cpu        = $vm.ProcessorCount
+        MemMB      = [int]($vm.MemoryStartup / 1MB)
+        SecureBoot = if ($TargetGen -eq 2) { "$((Get-VMFirmware @hv -VMName $VmName).SecureBoot)" } else { 'n/a (generation 1)' }
+        Vhdx       = $hostDisks[0]
+        DataDisks  = $hostDisks.Count - 1
+        Nic        = $nics.Count
+        Switch     = (@($nics | ForEach-Object SwitchName | Where-Object { $_ } | Select-Object -Unique) -join ', ')
+    }
+}
+
+function Get-BvSourceCards([string]$VmName) {
+    Invoke-BvGovc device.ls -vm $VmName | ForEach-Object { ($_ -split '\s+')[0] } | Where-Object { $_ -like 'ethernet-*' }
+}
+
+# Removes the VM of that name, its cluster role and (when asked) the VHDX files attached to it.
+function Remove-BvBuiltVm([string]$VmName, [hashtable]$Hv, [bool]$Files) {
+    $vm = Get-VM @Hv -Name $VmName -ErrorAction SilentlyContinue
+    if (-not $vm) { return $false }
+    $paths = @(Get-VMHardDiskDrive @Hv -VMName $VmName | ForEach-Object Path)
+    $cl = Get-BvCluster $Hv
+    if ($cl -and (Get-ClusterGroup -Cluster $cl.Name -Name $VmName -ErrorAction SilentlyContinue)) {
+        Remove-ClusterGroup -Cluster $cl.Name -Name $VmName -RemoveResources -Force
+        Write-BvLog INFO "removed the cluster role '$VmName'"
+    }
+    if ("$($vm.State)" -ne 'Off') { Stop-VM @Hv -Name $VmName -TurnOff -Force }
+    Remove-VM @Hv -Name $VmName -Force
+    Write-BvLog INFO "removed the Hyper-V VM '$VmName'"
+    if ($Files) {
+        foreach ($p in $paths) {
+            Connect-BvHostShare $p $Hv
+            Remove-Item -LiteralPath (Get-BvHostFsPath $p $Hv) -Force -ErrorAction SilentlyContinue
+            Write-BvLog INFO "deleted $p"
+        }
+    }
+    return $true
+}
+
+function Invoke-BravevanRollback {
+    param([Parameter(Mandatory)][string]$VmName, [bool]$UnquarantineSource, [string]$HvComputerName, [string]$HvUser, [string]$HvPassword)
+    $ErrorActionPreference = 'Stop'
+    $hv = Get-BvHvArgs $HvComputerName $HvUser $HvPassword
+    if (-not (Remove-BvBuiltVm $VmName $hv $true)) { Write-BvLog INFO "nothing to remove: no VM named '$VmName' on the target host" }
+    if ($UnquarantineSource) {
+        [string[]]$cards = Get-BvSourceCards $VmName
+        if ($cards) { Invoke-BvGovc device.connect -vm $VmName @cards | Out-Null }
+        Write-BvLog INFO "source '$VmName': $($cards.Count) network card(s) connected again"
+    }
+    Write-BvLog OK "rolled back '$VmName'"
+}

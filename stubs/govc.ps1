@@ -102,7 +102,7 @@ switch ($command) {
     }
     { $_ -in 'device.connect', 'device.disconnect' } {
         $vm = Find-Vm (Get-Flag '-vm')
-        $off = [System.Collections.Generic.List[string]]@($state.Disconnected[$vm.Name])
+        $off = [System.Collections.Generic.List[string]]@($state.Disconnected[$vm.Name] | Where-Object { $_ })
         foreach ($d in $script:rest) {
             if ($vm.Keys["$($d -replace '-', '').present"] -ne 'TRUE') { Fail "device '$d' not found" }
             if ($command -eq 'device.disconnect') { if (-not $off.Contains($d)) { $off.Add($d) } } else { [void]$off.Remove($d) }

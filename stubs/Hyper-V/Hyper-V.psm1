@@ -43,3 +43,120 @@ function Get-VMHostNumaNode {
     if (-not $m) { throw "The operation on computer '$node' failed: the WinRM client cannot process the request." }
     [pscustomobject]@{ NodeId = 0; ComputerName = $node; MemoryAvailable = $m.AvailableMB; MemoryTotal = $m.TotalMB }
 }
+
+function Get-VM {
+    [CmdletBinding()] param([string]$Name, [string]$ComputerName, [pscredential]$Credential)
+    if (-not (Test-Path -LiteralPath (Get-VmFile $Name))) {
+        Write-Error "Hyper-V was unable to find a virtual machine with name `"$Name`"."
+        return
+    }
+    Read-Vm $Name
+}
+
+function New-VM {
+    [CmdletBinding()]
+    param([string]$Name, [int]$Generation = 1, [long]$MemoryStartupBytes = 512MB, [string]$VHDPath, [string]$Path,
+          [string]$SwitchName, [string]$ComputerName, [pscredential]$Credential)
+    if (Test-Path -LiteralPath (Get-VmFile $Name)) { throw "A virtual machine named '$Name' already exists." }
+    if ($Generation -notin 1, 2) { throw "Generation $Generation is not supported." }
+    if ($VHDPath) { Assert-File $VHDPath }
+    Assert-Switch $SwitchName
+    $vm = [pscustomobject]@{
+        Name = $Name; Generation = $Generation; ProcessorCount = 1; MemoryStartup = $MemoryStartupBytes; Path = $Path; State = 'Off'
+        SecureBoot = $(if ($Generation -eq 2) { 'On' } else { $null }); HardDrives = @($VHDPath | Where-Object { $_ })
+        NetworkAdapters = @([pscustomobject]@{ Name = 'Network Adapter'; SwitchName = $SwitchName; MacAddressSpoofing = 'Off' })
+    }
+    Save-Vm $vm
+    $vm
+}
+
+function Set-VMProcessor {
+    [CmdletBinding()] param([string]$VMName, [long]$Count, [string]$ComputerName, [pscredential]$Credential)
+    $vm = Read-Vm $VMName
+    if ($Count -lt 1 -or $Count -gt 240) { throw "The processor count $Count is out of range." }
+    $vm.ProcessorCount = $Count
+    Save-Vm $vm
+}
+
+function Add-VMHardDiskDrive {
+    [CmdletBinding()] param([string]$VMName, [string]$Path, [string]$ComputerName, [pscredential]$Credential)
+    $vm = Read-Vm $VMName
+    Assert-File $Path
+    $vm.HardDrives = @($vm.HardDrives) + $Path
+    Save-Vm $vm
+}
+
+function Get-VMHardDiskDrive {
+    [CmdletBinding()] param([string]$VMName, [string]$ComputerName, [pscredential]$Credential)
+    foreach ($p in (Read-Vm $VMName).HardDrives) { [pscustomobject]@{ VMName = $VMName; Path = $p } }
+}
+
+function Add-VMNetworkAdapter {
+    [CmdletBinding()] param([string]$VMName, [string]$Name = 'Network Adapter', [string]$SwitchName, [string]$ComputerName, [pscredential]$Credential)
+    $vm = Read-Vm $VMName
+    Assert-Switch $SwitchName
+    $vm.NetworkAdapters = @($vm.NetworkAdapters) + [pscustomobject]@{ Name = $Name; SwitchName = $SwitchName; MacAddressSpoofing = 'Off' }
+    Save-Vm $vm
+}
+
+function Get-VMNetworkAdapter {
+    [CmdletBinding()] param([string]$VMName, [string]$ComputerName, [pscredential]$Credential)
+    (Read-Vm $VMName).NetworkAdapters
+}
+
+function Set-VMNetworkAdapter {
+    [CmdletBinding()] param([string]$VMName, [ValidateSet('On', 'Off')][string]$MacAddressSpoofing, [string]$ComputerName, [pscredential]$Credential)
+    $vm = Read-Vm $VMName
+    foreach ($a in $vm.NetworkAdapters) { $a.MacAddressSpoofing = $MacAddressSpoofing }
+    Save-Vm $vm
+}
+
+function Set-VMFirmware {
+    [CmdletBinding()] param([string]$VMName, [ValidateSet('On', 'Off')][string]$EnableSecureBoot, [string]$ComputerName, [pscredential]$Credential)
+    $vm = Read-Vm $VMName
+    if ($vm.Generation -ne 2) { throw "Set-VMFirmware applies to generation 2 virtual machines only ('$VMName' is generation 1)." }
+    $vm.SecureBoot = $EnableSecureBoot
+    Save-Vm $vm
+}
+
+function Get-VMFirmware {
+    [CmdletBinding()] param([string]$VMName, [string]$ComputerName, [pscredential]$Credential)
+    $vm = Read-Vm $VMName
+    if ($vm.Generation -ne 2) { throw "Get-VMFirmware applies to generation 2 virtual machines only." }
+    [pscustomobject]@{ VMName = $VMName; SecureBoot = $vm.SecureBoot }
+}
+
+function Start-VM {
+    [CmdletBinding()] param([string]$Name, [string]$ComputerName, [pscredential]$Credential)
+    $vm = Read-Vm $Name
+    $s = Get-HostState
+    $owner = if ($vm.PSObject.Properties['OwnerNode'] -and $vm.OwnerNode) { $vm.OwnerNode } else { $s.ComputerName }
+    $free = $s.Memory.$owner.AvailableMB
+    if ($vm.MemoryStartup / 1MB -gt $free) { throw "'$Name' failed to start. Not enough memory in the system to start the virtual machine $Name." }
+    $vm.State = 'Running'
+    Save-Vm $vm
+}
+
+function Stop-VM {
+    [CmdletBinding()] param([string]$Name, [switch]$TurnOff, [switch]$Force, [string]$ComputerName, [pscredential]$Credential)
+    $vm = Read-Vm $Name
+    $vm.State = 'Off'
+    Save-Vm $vm
+}
+
+function Remove-VM {
+    [CmdletBinding()] param([string]$Name, [switch]$Force, [string]$ComputerName, [pscredential]$Credential)
+    $vm = Read-Vm $Name
+    if ($vm.State -ne 'Off') { throw "The operation cannot be performed while the virtual machine '$Name' is in its current state ($($vm.State))." }
+    Remove-Item -LiteralPath (Get-VmFile $Name)
+}
+
+# Compacts by rewriting the VHDX through qemu-img, which leaves out unused blocks.
+function Optimize-VHD {
+    [CmdletBinding()] param([string]$Path, [string]$Mode, [string]$ComputerName, [pscredential]$Credential)
+    Assert-File $Path
+    $tmp = "$Path.compact"
+    & qemu-img convert -f vhdx -O vhdx -o subformat=dynamic $Path $tmp
+    if ($LASTEXITCODE -ne 0) { throw "Optimize-VHD failed for $Path" }
+    Move-Item -LiteralPath $tmp -Destination $Path -Force
+}
