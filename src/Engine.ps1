@@ -609,7 +609,7 @@ function Invoke-BravevanMigrateVm {
         if (-not $cl) { throw 'the target host is not in a failover cluster' }
         Add-ClusterVirtualMachineRole -VMName $VmName -Cluster $cl.Name | Out-Null
         if ($PreferredOwner) {
-            Set-ClusterOwnerNode -Group $VmName -Owners $PreferredOwner -Cluster $cl.Name
+            Set-ClusterOwnerNode -Group $VmName -Owners $PreferredOwner -Cluster $cl.Name | Out-Null
             Move-ClusterVirtualMachineRole -Name $VmName -Node $PreferredOwner -MigrationType Quick -Cluster $cl.Name | Out-Null
         }
     }
@@ -653,7 +653,7 @@ function Remove-BvBuiltVm([string]$VmName, [hashtable]$Hv, [bool]$Files) {
     $paths = @(Get-VMHardDiskDrive @Hv -VMName $VmName | ForEach-Object Path)
     $cl = Get-BvCluster $Hv
     if ($cl -and (Get-ClusterGroup -Cluster $cl.Name -Name $VmName -ErrorAction SilentlyContinue)) {
-        Remove-ClusterGroup -Cluster $cl.Name -Name $VmName -RemoveResources -Force
+        Remove-ClusterGroup -Cluster $cl.Name -Name $VmName -RemoveResources -Force | Out-Null
         Write-BvLog INFO "removed the cluster role '$VmName'"
     }
     if ("$($vm.State)" -ne 'Off') { Stop-VM @Hv -Name $VmName -TurnOff -Force }
