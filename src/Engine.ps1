@@ -64,11 +64,12 @@ function ConvertFrom-BvVmx([string]$Text) {
     return $map
 }
 
-# A .vmdk descriptor's text: createType and its extents (sectors, type, file).
+# A .vmdk descriptor's text: createType, its extents (sectors, type, file) and a snapshot's parent.
 function ConvertFrom-BvVmdkDescriptor([string]$Text) {
-    $d = [pscustomobject]@{ CreateType = ''; Extents = @(); SizeBytes = [long]0 }
+    $d = [pscustomobject]@{ CreateType = ''; Extents = @(); SizeBytes = [long]0; Parent = '' }
     foreach ($line in ($Text -split "`r?`n")) {
         if ($line -match '^\s*createType\s*=\s*"?([^"]*)"?') { $d.CreateType = $Matches[1] }
+        elseif ($line -match '^\s*parentFileNameHint\s*=\s*"?([^"]*)"?') { $d.Parent = $Matches[1] }
         elseif ($line -match '^\s*(RW|RDONLY|NOACCESS)\s+(\d+)\s+(\w+)(?:\s+"([^"]*)")?') {
             $d.Extents += [pscustomobject]@{ Sectors = [long]$Matches[2]; Type = $Matches[3]; File = $Matches[4] }
             $d.SizeBytes += [long]$Matches[2] * 512
@@ -305,7 +306,7 @@ function Read-BvOfflinePath([string]$Path, [bool]$Recurse) {
         }
     }
     foreach ($x in $facts) { foreach ($d in $x.Disks) { [void]$listed.Add($d.File) } }
-    # A disk that no .vmx/.ovf lists, and that is no other disk's extent, is a VM of its own.
+    # A disk that no .vmx/.ovf lists, and that is no other disk's extent or parent, is a VM of its own.
     foreach ($f in $files | Where-Object { $_.Extension -eq '.vmdk' -and -not $listed.Contains($_.FullName) }) {
         $d = Read-BvLocalDisk $f.FullName
         if (-not $d.SizeBytes) { continue }
@@ -320,7 +321,8 @@ function Read-BvOfflinePath([string]$Path, [bool]$Recurse) {
 function Get-BvExtentPaths([string]$Path) {
     if (-not (Test-Path -LiteralPath $Path -PathType Leaf) -or $Path -notmatch '\.vmdk$') { return @() }
     $dir = Split-Path -Parent $Path
-    return @((Read-BvVmdk $Path).Extents | Where-Object File | ForEach-Object { Join-Path $dir $_.File })
+    $d = Read-BvVmdk $Path
+    return @(@($d.Extents | ForEach-Object File) + $d.Parent | Where-Object { $_ } | ForEach-Object { [System.IO.Path]::Combine($dir, $_) })
 }
 
 function Invoke-BravevanScanOffline {
@@ -566,7 +568,7 @@ function Invoke-BravevanMigrateVm {
     New-Item -ItemType Directory -Force -Path $work | Out-Null
     $hostDir = Join-Path $VhdxDir $VmName
     Connect-BvHostShare $hostDir $hv
-    $hostDisks = @()
+    $hostDisks = @(); $stagedFiles = @()
     for ($i = 0; $i -lt $disks.Count; $i++) {
         $data = $i -gt 0
         Write-BvLog STATUS ("reading disk {0} of {1}" -f ($i + 1), $disks.Count)
@@ -579,6 +581,7 @@ function Invoke-BravevanMigrateVm {
             Optimize-VHD -Path $vhdx -Mode Full
         }
         Test-BvDiskCopy $staged $vhdx
+        if ($staged -ne $disks[$i]) { $stagedFiles += @($staged) + @(Get-BvExtentPaths $staged) }
         $hostPath = Join-Path $hostDir ([System.IO.Path]::GetFileName($vhdx))
         Write-BvLog STATUS 'copying the VHDX to the host'
         if ((Get-BvHostFsPath $hostPath $hv) -ne $vhdx) {
@@ -587,6 +590,14 @@ function Invoke-BravevanMigrateVm {
         }
         $hostDisks += $hostPath
     }
+    # The VHDX files are on the host: what was staged for this VM goes; a local source read in place stays.
+    if ($DiskFile -match '^(.*\.ova)/') {
+        $stream = [System.IO.File]::OpenRead($Matches[1])
+        try { $tar = [System.Formats.Tar.TarReader]::new($stream); while ($null -ne ($e = $tar.GetNextEntry())) { $stagedFiles += Join-Path $work $e.Name } }
+        finally { $stream.Dispose() }
+    }
+    foreach ($f in $stagedFiles) { Remove-Item -LiteralPath $f -Force -ErrorAction SilentlyContinue }
+    if ((Get-BvHostFsPath $hostDir $hv) -ne $work -and -not (Get-ChildItem -LiteralPath $work -Force)) { Remove-Item -LiteralPath $work -Force }
     Write-BvLog PROGRESS 95
 
     Write-BvLog STATUS 'building the Hyper-V VM'

@@ -87,8 +87,8 @@ namespace TorleRel.Tests
             Assert.Equal("HV02", vm.GetProperty("OwnerNode").GetString());
             Assert.Equal(new[] { "HV02" }, vm.GetProperty("Owners").EnumerateArray().Select(e => e.GetString()));
             Assert.Equal(new[] { "DMZ" }, vm.GetProperty("NetworkAdapters").EnumerateArray().Select(e => e.GetProperty("SwitchName").GetString()));
-            Assert.Contains("identical", StandIns.QemuImg("compare", "-f", "vmdk", "-F", "vhdx",
-                Path.Combine(_s.Root, "work", "appliance", "appliance-disk1.vmdk"), Path.Combine(VhdxDir, "appliance", "appliance.vhdx")));
+            Assert.True(_s.Logged("INFO", "integrity check passed") && File.Exists(Path.Combine(VhdxDir, "appliance", "appliance.vhdx")));
+            Assert.False(Directory.Exists(Path.Combine(_s.Root, "work", "appliance")));
         }
 
         [Fact]
@@ -109,6 +109,7 @@ namespace TorleRel.Tests
             Assert.Equal(new[] { "ethernet-0", "ethernet-1" }, Esxi().GetProperty("Disconnected").GetProperty("web01").EnumerateArray().Select(e => e.GetString()));
             string vhdx = Path.Combine(VhdxDir, "web01", "web01.vhdx");
             Assert.True(File.Exists(vhdx));
+            Assert.False(Directory.Exists(Path.Combine(_s.Root, "work", "web01")));
 
             _s.Run("Invoke-BravevanRollback", new Dictionary<string, object> { { "VmName", "web01" }, { "UnquarantineSource", true } });
 

@@ -67,10 +67,15 @@ namespace TorleRel.Tests
             string data = StandIns.MakeDisk(vmDir, "app01_1.vmdk", 32);
             StandIns.WriteVmx(Path.Combine(vmDir, "app01.vmx"), "app01", 4, 8192, "efi", new[] { "app01.vmdk", "app01_1.vmdk" }, new[] { "VM Network", "DMZ" });
             string ova = MakeOva(dir);
+            string snapDir = Path.Combine(dir, "snap");
+            StandIns.MakeDisk(snapDir, "snap.vmdk", 16);
+            StandIns.QemuImg("create", "-q", "-f", "vmdk", "-b", "snap.vmdk", "-F", "vmdk", Path.Combine(snapDir, "snap-000001.vmdk"));
+            StandIns.WriteVmx(Path.Combine(snapDir, "snap.vmx"), "snap", 1, 1024, null, new[] { "snap-000001.vmdk" }, new string[0]);
 
             var vms = _s.Run("Invoke-BravevanScanOffline", new Dictionary<string, object> { { "Path", dir } });
 
-            Assert.Equal(2, vms.Count);
+            Assert.Equal(3, vms.Count);
+            Assert.Equal("Warning", P(vms.Single(v => (string)P(v, "Name") == "snap"), "Readiness"));
             var app = vms.Single(v => (string)P(v, "Name") == "app01");
             Assert.Equal(4, Convert.ToInt32(P(app, "Cpu")));
             Assert.Equal(8.0, Convert.ToDouble(P(app, "MemGB")));
