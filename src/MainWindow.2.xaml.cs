@@ -58,8 +58,10 @@ namespace TorleRel
                 // The dropdown is only replaced when switches were found, so a failed or empty
                 // read keeps the previous list and selection.
                 if (names.Count > 0) {
+                    var prevSwitch = switchCombo.SelectedItem as string;
                     switchCombo.Items.Clear();
                     foreach (string s in names) switchCombo.Items.Add(s);
+                    if (prevSwitch != null && names.Contains(prevSwitch)) switchCombo.SelectedItem = prevSwitch;
                     // Selection is only defaulted when nothing is selected, so an existing choice
                     // survives a reload.
                     if (switchCombo.SelectedIndex < 0) switchCombo.SelectedIndex = 0;
@@ -113,7 +115,9 @@ namespace TorleRel
                     } else { _isCluster = false; _clusterNodes = null; _csvSpace.Clear();
                         chkClusterHA.IsChecked = false; chkClusterHA.Visibility = Visibility.Collapsed;
                         clusterHint.Visibility = Visibility.Collapsed; prefOwnerPanel.Visibility = Visibility.Collapsed; }
-                } catch { }
+                } catch { _isCluster = false; _clusterNodes = null; _csvSpace.Clear();
+                    chkClusterHA.IsChecked = false; chkClusterHA.Visibility = Visibility.Collapsed;
+                    clusterHint.Visibility = Visibility.Collapsed; prefOwnerPanel.Visibility = Visibility.Collapsed; }
                 await LoadMemoryInfo(ip, remote);
                 RefreshStepperShape();
                 if (announce) {

@@ -188,7 +188,7 @@ namespace TorleRel
                 foreach (var q in _queue.ToList())
                 {
                     if (_cancelRequested) break;
-                    if (q.Done) continue;
+                    if (q.Done || q.Row == null || !q.Row.Sel) continue;
 
                     // Trial cap (once per VM, before it starts).
                     if (!lic.Licensed && licRemaining <= 0)
