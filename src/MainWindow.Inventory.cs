@@ -149,8 +149,8 @@ namespace TorleRel
                     { "Credential", cred }
                 };
 
-                Collection<PSObject> found = await _host.InvokeAsync("Invoke-BravevanConnect", args, new Action<PsLogLine>(OnEngineLog));
-                List<VmRow> rows = found.Select(o => MapRow(o)).ToList();
+                Collection<PSObject> found = await _host.InvokeAsync("Invoke-BravevanConnect", args, OnEngineLog);
+                List<VmRow> rows = found.Select(MapRow).ToList();
                 // An empty inventory returns early without setting _connected or advancing, but
                 // the host is kept and the button is re-enabled by finally.
                 if (rows.Count == 0)

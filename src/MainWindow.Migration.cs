@@ -194,7 +194,7 @@ namespace TorleRel
                     if (!lic.Licensed && licRemaining <= 0)
                     {
                         q.St.Text = "trial limit — activate";
-                        q.St.Foreground = (Brush)B("#F0A52A");
+                        q.St.Foreground = B("#F0A52A");
                         AddLog("w", q.Name, "skipped: trial limit reached on this host. Activate a license (About -> Enter license key) to migrate the rest.");
                         continue;
                     }
@@ -253,9 +253,9 @@ namespace TorleRel
                     if (!string.IsNullOrWhiteSpace(workDir.Text)) ps["WorkDir"] = workDir.Text.Trim();
                     // Create the target machine sized to the SOURCE VM's own specification
                     // (RVTools vCPU/vRAM) instead of the 1 vCPU / 512 MB bootstrap.
-                    if ((q.Row.Cpu) > 0) ps["CpuCount"] = q.Row.Cpu;
+                    if (q.Row.Cpu > 0) ps["CpuCount"] = q.Row.Cpu;
                     // MemGB to bytes: 4 GB gives 4 × 1024³ = 4,294,967,296.
-                    if ((q.Row.MemGB) > 0) ps["MemoryBytes"] = (long)((q.Row.MemGB) * 1024.0 * 1024.0 * 1024.0);
+                    if (q.Row.MemGB > 0) ps["MemoryBytes"] = (long)(q.Row.MemGB * 1024.0 * 1024.0 * 1024.0);
                     ps["StartAfter"] = chkPowerOn.IsChecked == true;
                     if (chkOverwrite.IsChecked == true) ps["AllowOverwrite"] = true;
                     ps["QuarantineSource"] = chkQuarantine.IsChecked == true;
@@ -310,7 +310,7 @@ namespace TorleRel
                         {
                             rec.Status = "Built (not started)";
                             q.St.Text = "built — did not start";
-                            q.St.Foreground = (Brush)B("#F0A52A");
+                            q.St.Foreground = B("#F0A52A");
                             AddLog("w", q.Name, "migration OK, but the VM did not power on (state: "
                                    + (string.IsNullOrEmpty(rec.TgtState) ? "unknown" : rec.TgtState)
                                    + ") - see the error above. Free resources on the host, then start it.");
@@ -335,10 +335,10 @@ namespace TorleRel
                             if (q.RollBtn != null) { q.RollBtn.Content = "Clean up"; q.RollBtn.Visibility = Visibility.Visible; }
                             break;
                         }
-                        q.St.Text = "failed"; q.St.Foreground = (Brush)B("#FF5A5A");
+                        q.St.Text = "failed"; q.St.Foreground = B("#FF5A5A");
                         // Runtime exceptions from the engine are often wrapped, so the inner
                         // message is preferred for the report and log.
-                        rec.Status = "Failed"; rec.Error = (ex.InnerException?.Message ?? ex.Message);
+                        rec.Status = "Failed"; rec.Error = ex.InnerException?.Message ?? ex.Message;
                         if (q.RollBtn != null) { q.RollBtn.Content = "Clean up"; q.RollBtn.Visibility = Visibility.Visible; }
                         AddLog("w", q.Name, "ERROR: " + (ex.InnerException?.Message ?? ex.Message));
                     }

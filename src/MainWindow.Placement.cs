@@ -123,11 +123,9 @@ namespace TorleRel
                 // opens on the target the VM already has.
                 combo.SelectedIndex = IndexOfTargetId(vm.Target);
                 PaintDot(dot, ColorForId(vm.Target));
-                // These are copied into locals so each handler closes over its own row.
-                var capturedVm = vm; var capturedDot = dot;
                 // Index 0 is AutoLabel. IdAtIndex maps the combo index back to a target id, so the
                 // Items order built above must match the order of _placeTargets.
-                combo.SelectionChanged += (s, e) => { if (_placeUpdating) return; capturedVm.Target = IdAtIndex(combo.SelectedIndex); PaintDot(capturedDot, ColorForId(capturedVm.Target)); RenderPlaceCards(); };
+                combo.SelectionChanged += (s, e) => { if (_placeUpdating) return; vm.Target = IdAtIndex(combo.SelectedIndex); PaintDot(dot, ColorForId(vm.Target)); RenderPlaceCards(); };
                 dest.Children.Add(dot); dest.Children.Add(combo);
                 Grid.SetColumn(dest, 3); row.Children.Add(dest);
 
