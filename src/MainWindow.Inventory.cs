@@ -58,7 +58,7 @@ namespace TorleRel
         private sealed class CsvSpace { public string Path; public double FreeGB, SizeGB; }
         private static readonly string[] _placeColors = { "#2FD6EE", "#8E9DFF", "#46E3C4", "#F0A52A", "#FF8A3A", "#5EE39B", "#C98BFF", "#4EA8FF" };
 
-        private double VmRowSizeGB(QueueItem q) { return VmDiskWriteGB(q.Row); }
+        private double QueueItemWriteGB(QueueItem q) { return VmDiskWriteGB(q.Row); }
 
         /// <summary>
         /// Returns an empty string when the property is missing or its value is null.

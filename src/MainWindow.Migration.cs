@@ -126,19 +126,19 @@ namespace TorleRel
                     // One node's RAM, not the cluster-wide pool. Only checked when the
                     // operator assigned VMs to nodes explicitly — in Auto, clustering
                     // spreads VMs across nodes and the pool is the right number.
-                    string selfN = BuildHostNodeName(hostName, remote) ?? "";
+                    string selfNode = BuildHostNodeName(hostName, remote) ?? "";
                     // VMs targeted at the node named for this host get an empty key and are
                     // skipped below; others group by upper-cased node name to match _nodeMem keys.
-                    foreach (var by in selRam.GroupBy(r => string.Equals(r.Target ?? "", selfN, StringComparison.OrdinalIgnoreCase)
+                    foreach (var perNode in selRam.GroupBy(r => string.Equals(r.Target ?? "", selfNode, StringComparison.OrdinalIgnoreCase)
                                                            ? "" : (r.Target ?? "").ToUpperInvariant()))
                     {
                         // A node missing from _nodeMem, or reporting negative free memory, is not
                         // checked.
-                        double[] fr; if (string.IsNullOrEmpty(by.Key) || !_nodeMem.TryGetValue(by.Key, out fr) || fr[0] < 0) continue;
-                        double need = by.Sum(VmRamGB);
-                        if (need > fr[0])
+                        double[] mem; if (string.IsNullOrEmpty(perNode.Key) || !_nodeMem.TryGetValue(perNode.Key, out mem) || mem[0] < 0) continue;
+                        double need = perNode.Sum(VmRamGB);
+                        if (need > mem[0])
                             AddLog("w", "system", string.Format("RAM check — {0}: {1:0.#} GB of VM RAM lands there, but it reported {2:0.#} GB free. VMs past the free RAM build but do not start — free memory on {0}, then start them.",
-                                by.Key, need, fr[0]));
+                                perNode.Key, need, mem[0]));
                     }
                 }
                 else if (_hostMemFree >= 0)
@@ -162,7 +162,7 @@ namespace TorleRel
                 {
                     // Unlike the blocking check above, this sums every pending VM and only warns.
                     double need = _queue.Where(q => q.Row != null && q.Row.Sel && !q.Done)
-                                        .Sum(q => VmRowSizeGB(q));
+                                        .Sum(q => QueueItemWriteGB(q));
                     if (need > cs.FreeGB)
                         AddLog("w", "system", string.Format("CSV check — {0}: this batch writes ~{1:0.#} GB but the volume reports {2:0.#} GB free. A CSV that fills pauses every clustered VM on it — review before continuing.",
                             cs.Path, need, cs.FreeGB));
@@ -179,8 +179,8 @@ namespace TorleRel
                 var networkMap = new Hashtable();
                 foreach (var kv in _netMapRows)
                 {
-                    string kvSel = kv.Value.SelectedItem?.ToString();
-                    if (!string.IsNullOrWhiteSpace(kvSel)) networkMap[kv.Key] = kvSel;
+                    string picked = kv.Value.SelectedItem?.ToString();
+                    if (!string.IsNullOrWhiteSpace(picked)) networkMap[kv.Key] = picked;
                 }
 
                 // ToList snapshots the queue so the loop is not affected if the queue changes
@@ -218,13 +218,13 @@ namespace TorleRel
                     // Clean-up retry is not judged against a phantom missing log file.
                     q.IntegrityPassed = 0;
                     q.IntegrityOther = 0;
-                    string firstOs = q.Row?.DiskFiles?.FirstOrDefault() ?? "";
+                    string osDisk = q.Row?.DiskFiles?.FirstOrDefault() ?? "";
                     // The first disk file is the OS disk; the rest are passed as one pipe-joined
                     // string.
                     string dataDisks = q.Row?.DiskFiles != null && q.Row.DiskFiles.Length > 1
                                        ? string.Join("|", q.Row.DiskFiles.Skip(1))
                                        : "";
-                    if (string.IsNullOrEmpty(firstOs))
+                    if (string.IsNullOrEmpty(osDisk))
                     {
                         q.St.Text = "skipped"; q.St.Foreground = bDim;
                         AddLog("w", q.Name, "no source disk (connect live to migrate real VMs)");
@@ -234,12 +234,12 @@ namespace TorleRel
                     }
                     // Source OS classification → MAC advanced flag: BSD-family guests
                     // (pfSense/FreeBSD/TrueNAS!) hang at boot with spoofing off.
-                    string osl = (q.Row?.Os ?? "").ToLowerInvariant();
-                    bool bsdOs = osl.Contains("bsd") || osl.Contains("pfsense")
-                                 || osl.Contains("opnsense") || osl.Contains("truenas")
-                                 || osl.Contains("freenas");
-                    var ps = new Dictionary<string, object> {
-                        { "VmName", q.Name }, { "DiskFile", firstOs }, { "DataDiskFiles", dataDisks },
+                    string osLower = (q.Row?.Os ?? "").ToLowerInvariant();
+                    bool bsdOs = osLower.Contains("bsd") || osLower.Contains("pfsense")
+                                 || osLower.Contains("opnsense") || osLower.Contains("truenas")
+                                 || osLower.Contains("freenas");
+                    var args = new Dictionary<string, object> {
+                        { "VmName", q.Name }, { "DiskFile", osDisk }, { "DataDiskFiles", dataDisks },
                         { "MacAddressSpoofing", bsdOs },
                         // Source firmware recorded by the scan: the target machine defaults
                         // to gen 1, so a UEFI guest must boot as generation 2 too.
@@ -247,37 +247,37 @@ namespace TorleRel
                         { "SwitchName", targetSwitch }, { "NetworkMap", networkMap },
                         { "VhdxSubformat", subformat }, { "CompactVhdx", compact },
                     };
-                    if (!string.IsNullOrWhiteSpace(vhdxPath.Text)) ps["VhdxDir"] = vhdxPath.Text.Trim();
+                    if (!string.IsNullOrWhiteSpace(vhdxPath.Text)) args["VhdxDir"] = vhdxPath.Text.Trim();
                     // Scratch folder for VM export/extract (governed) — defaults to the VHDX folder
                     // on the engine side, which is usually too small for a fresh export.
-                    if (!string.IsNullOrWhiteSpace(workDir.Text)) ps["WorkDir"] = workDir.Text.Trim();
+                    if (!string.IsNullOrWhiteSpace(workDir.Text)) args["WorkDir"] = workDir.Text.Trim();
                     // Create the target machine sized to the SOURCE VM's own specification
                     // (RVTools vCPU/vRAM) instead of the 1 vCPU / 512 MB bootstrap.
-                    if (q.Row.Cpu > 0) ps["CpuCount"] = q.Row.Cpu;
+                    if (q.Row.Cpu > 0) args["CpuCount"] = q.Row.Cpu;
                     // MemGB to bytes: 4 GB gives 4 × 1024³ = 4,294,967,296.
-                    if (q.Row.MemGB > 0) ps["MemoryBytes"] = (long)(q.Row.MemGB * 1024.0 * 1024.0 * 1024.0);
-                    ps["StartAfter"] = chkPowerOn.IsChecked == true;
-                    if (chkOverwrite.IsChecked == true) ps["AllowOverwrite"] = true;
-                    ps["QuarantineSource"] = chkQuarantine.IsChecked == true;
+                    if (q.Row.MemGB > 0) args["MemoryBytes"] = (long)(q.Row.MemGB * 1024.0 * 1024.0 * 1024.0);
+                    args["StartAfter"] = chkPowerOn.IsChecked == true;
+                    if (chkOverwrite.IsChecked == true) args["AllowOverwrite"] = true;
+                    args["QuarantineSource"] = chkQuarantine.IsChecked == true;
                     if (chkClusterHA.Visibility == Visibility.Visible && chkClusterHA.IsChecked == true)
                     {
-                        ps["MakeHighlyAvailable"] = true;
+                        args["MakeHighlyAvailable"] = true;
                         // A per-node preference, because a clustered role CANNOT be
                         // placed via VMLocationPath (that discards the HA resource —
                         // observed). The operator's chosen node is registered as the
                         // preferred owner instead.
                         if (_placeMode == "node" && q.Row != null && !string.IsNullOrWhiteSpace(q.Row.Target))
-                            ps["PreferredOwner"] = q.Row.Target;
+                            args["PreferredOwner"] = q.Row.Target;
                     }
                     // Volume assignment: the VM's VHDXs go to the volume the operator chose
                     // for it (its own folder on that volume).
                     if (_placeMode == "volume" && q.Row != null && !string.IsNullOrWhiteSpace(q.Row.Target))
-                        ps["VhdxDir"] = q.Row.Target;
-                    if (remote) { ps["HvComputerName"] = hostName; ps["HvUser"] = hvUser.Text.Trim(); ps["HvPassword"] = hvPass.Password; }
+                        args["VhdxDir"] = q.Row.Target;
+                    if (remote) { args["HvComputerName"] = hostName; args["HvUser"] = hvUser.Text.Trim(); args["HvPassword"] = hvPass.Password; }
 
                     try
                     {
-                        var outObjs = await _host.InvokeAsync("Invoke-BravevanMigrateVm", ps, OnEngineLog);
+                        var outObjs = await _host.InvokeAsync("Invoke-BravevanMigrateVm", args, OnEngineLog);
                         q.Pb.IsIndeterminate = false;
                         // Cancel can also finish as a normal return rather than an exception, so
                         // it is checked on both paths.

@@ -266,11 +266,11 @@ namespace TorleRel
             var load = _placeTargets.ToDictionary(t => t.Id, t => 0.0);
             // A stable descending sort keeps VMs of equal size in their original order, so
             // spreading the same selection twice gives the same result.
-            var or = _placeVms.Select((v, i) => new { v, i }).OrderByDescending(x => VmSizeGB(x.v)).ToList();
+            var bySize = _placeVms.Select((v, i) => new { v, i }).OrderByDescending(x => VmSizeGB(x.v)).ToList();
             // The key is the VmRow object, not its name, so two VMs with the same name each keep
             // their own choice.
             var choice = new Dictionary<VmRow, string>();                 // robust even for duplicate names
-            foreach (var x in or)
+            foreach (var x in bySize)
             {
                 // This starts at the first target so best is never null. It relies on there being
                 // at least one target, which only holds because PopulatePlacement returns early

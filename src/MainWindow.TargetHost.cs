@@ -26,11 +26,11 @@ namespace TorleRel
                 string ip = hvHost.Text.Trim();
                 bool remote = !IsLocalName(ip);
                 if (announce) hvState.Text = remote ? "reading " + ip + " ..." : "reading this machine ...";
-                Dictionary<string,object> ap = new Dictionary<string,object> { { "ComputerName", ip } };
+                Dictionary<string,object> args = new Dictionary<string,object> { { "ComputerName", ip } };
                 // Credentials are only sent for remote hosts; a local read runs as the current
                 // user.
-                if (remote) { ap["User"] = hvUser.Text.Trim(); ap["Password"] = hvPass.Password; }
-                Collection<PSObject> res = await _host.InvokeAsync("Get-BravevanHvInfo", ap);
+                if (remote) { args["User"] = hvUser.Text.Trim(); args["Password"] = hvPass.Password; }
+                Collection<PSObject> res = await _host.InvokeAsync("Get-BravevanHvInfo", args);
                 PSObject o = res.FirstOrDefault();
                 // An empty result is not treated as an error: nothing is changed and no further
                 // lookups run.
@@ -68,7 +68,7 @@ namespace TorleRel
                 }
                 // Failover Cluster info -> CSV placement hints (best effort)
                 try {
-                    var ci = await _host.InvokeAsync("Get-BravevanClusterInfo", ap);
+                    var ci = await _host.InvokeAsync("Get-BravevanClusterInfo", args);
                     var cl = ci.FirstOrDefault();
                     bool clustered = false;
                     // A missing or non-convertible Clustered value leaves clustered false, so the
@@ -139,10 +139,10 @@ namespace TorleRel
         private async Task LoadMemoryInfo(string ip, bool remote) {
             _nodeMem.Clear(); _hostMemFree = -1; _hostMemTotal = -1;
             try {
-                var ap = new Dictionary<string,object> { { "ComputerName", ip } };
-                if (remote) { ap["User"] = hvUser.Text.Trim(); ap["Password"] = hvPass.Password; }
+                var args = new Dictionary<string,object> { { "ComputerName", ip } };
+                if (remote) { args["User"] = hvUser.Text.Trim(); args["Password"] = hvPass.Password; }
                 double free = 0, total = 0; int read = 0;
-                foreach (PSObject o in await _host.InvokeAsync("Get-BravevanMemoryInfo", ap)) {
+                foreach (PSObject o in await _host.InvokeAsync("Get-BravevanMemoryInfo", args)) {
                     double f, t;
                     if (!double.TryParse(PropText(o, "FreeGB"), out f) || !double.TryParse(PropText(o, "TotalGB"), out t)) continue;
                     _nodeMem[PropText(o, "Node")] = new[] { f, t };
@@ -199,21 +199,21 @@ namespace TorleRel
             if (_migRunning) { AddLog("w","system","can't roll back while a migration is running - cancel it first."); return; }
             // A first disk entry starting with "[" marks the source for unquarantine; null Row or
             // an empty DiskFiles array yields false.
-            bool isCnt = item.Row?.DiskFiles?.FirstOrDefault()?.StartsWith("[") ?? false;
-            if (!ConfirmRollback(item.Name, item.Row?.DiskFiles?.Length ?? 0, isCnt)) return;
+            bool unquarantine = item.Row?.DiskFiles?.FirstOrDefault()?.StartsWith("[") ?? false;
+            if (!ConfirmRollback(item.Name, item.Row?.DiskFiles?.Length ?? 0, unquarantine)) return;
             // The button is disabled before the await so a second click cannot start a parallel
             // rollback.
             item.RollBtn.IsEnabled = false; item.St.Text = "rolling back..."; item.St.Foreground = bDim;
-            var ap = new Dictionary<string,object> { { "VmName", item.Name }, { "UnquarantineSource", isCnt } };
+            var args = new Dictionary<string,object> { { "VmName", item.Name }, { "UnquarantineSource", unquarantine } };
             string hvIp = hvHost.Text.Trim();
             if (!IsLocalName(hvIp)) {
-                ap["HvComputerName"] = hvIp;
-                ap["HvUser"] = hvUser.Text.Trim();
-                ap["HvPassword"] = hvPass.Password;
+                args["HvComputerName"] = hvIp;
+                args["HvUser"] = hvUser.Text.Trim();
+                args["HvPassword"] = hvPass.Password;
             }
             try {
                 EnsureHost();
-                await _host.InvokeAsync("Invoke-BravevanRollback", ap, OnEngineLog);
+                await _host.InvokeAsync("Invoke-BravevanRollback", args, OnEngineLog);
                 // Done is cleared and the bar reset so the item reads as not migrated.
                 item.St.Text = "rolled back"; item.St.Foreground = bDim; item.Pb.Value = 0; item.Done = false;
                 item.RollBtn.Visibility = Visibility.Collapsed;
