@@ -206,7 +206,7 @@ namespace TorleRel
                     var rec = new MigrationRecord { Name = q.Name, Src = q.Row, Start = DateTime.Now, Status = "Failed" };
 
                     // Compute the switches that would ACTUALLY be applied (operator pick →
-                    // saved map → "<type> (build 1)" → the target default) and record them
+                    // the target default) and record them
                     // FIRST, so the report shows what happened even when the migration
                     // then fails. Computed deliberately outside the try below: computing
                     // it inside would mean a throw leaves rec.NetMap blank on exactly the
@@ -294,7 +294,7 @@ namespace TorleRel
                         if (!lic.Licensed) { LicenseGate.RecordMigration(); licRemaining--; RefreshLicenseBadge(); }
 
                         // Extract + apply integrity stats from the engine's returned pipeline
-                        // objects (NOT _log — it holds progress lines, not these test results).
+                        // objects (NOT _logText — it holds progress lines, not these test results).
                         ExtractTarget(outObjs, rec);
                         rec.IntegrityPassed = q.IntegrityPassed;
                         rec.IntegrityOther = q.IntegrityOther;
